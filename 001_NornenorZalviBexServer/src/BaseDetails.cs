@@ -1,0 +1,25 @@
+using System;
+
+namespace Nornenor.ZalviBex.Server
+{
+    public class BaseDetails
+    {
+        public Tags Tags;
+
+        /// <summary>
+        /// Equal only to an AppDetails with equal tags, so a DriverDetails argument never compares
+        /// equal here.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            var appDetails = obj as AppDetails;
+
+            return appDetails != null && this.Tags.Equals(appDetails.Tags);
+        }
+
+        public virtual string ToStringSeparateWithApostrophe()
+        {
+            return this.Tags.ToStringSeparateWithApostrophe();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+public enum UITheme
+{
+    /// <summary>
+    /// Dark is zero, so an unset theme value defaults to Dark.
+    /// </summary>
+    Dark, Light
+}

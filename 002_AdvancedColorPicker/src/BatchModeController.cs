@@ -10,6 +10,7 @@ using AltTesterDesktop;
 using AltTesterDesktop.Networking;
 using AltWebSocketSharp;
 using OPS.LicenceMe.Helper;
+using Tracking;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Debug = UnityEngine.Debug;
@@ -258,7 +259,7 @@ public class BatchModeController : MonoBehaviour
 
         // A Free licence may run in batchmode only when WasThereTrial returns 211; otherwise the
         // activation is undone before quitting.
-        if (SubscriptionController.GetCapabilities().LicenseType == LicenseType.Free)
+        if (SubscriptionController.GetCapabilities().LicenseType == LicenseType.FREEMIUM)
         {
             if (await subscriptionController.WasThereTrial() != 211)
             {
@@ -529,11 +530,11 @@ public class BatchModeController : MonoBehaviour
             {
                 if (secureMode)
                 {
-                    Server = new AltServer("0.0.0.0", port, Debug.Log, licenseType, gameEngine, noOfAppConnections, noOfDriverConnections, capabilities.CapabilityTags, secureMode: true, certificatePath: certificatePath, certificatePassword:certificatePassword);
+                    Server = new AltServer("0.0.0.0", port, Debug.Log, licenseType, gameEngine, noOfAppConnections, noOfDriverConnections, capabilities.CapabilityTags, isSecure: true, certificatePath: certificatePath, certificatePassword:certificatePassword);
                 }
                 else
                 {
-                    Server = new AltServer("0.0.0.0", port, Debug.Log, licenseType, gameEngine, noOfAppConnections, noOfDriverConnections, capabilities.CapabilityTags, secureMode: secureMode);
+                    Server = new AltServer("0.0.0.0", port, Debug.Log, licenseType, gameEngine, noOfAppConnections, noOfDriverConnections, capabilities.CapabilityTags, isSecure: secureMode);
                 }
                 
                 this.Server.DriverConnectedHandler += (int count) =>

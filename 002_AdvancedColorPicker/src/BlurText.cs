@@ -42,7 +42,7 @@ public class BlurText : MonoBehaviour
         // until the next change.
         foreach (TMP_InputField field in base.gameObject.GetComponentsInChildren<TMP_InputField>())
         {
-             field.fontAsset = licenseType == Nornenor.ZalviBex.Server.LicenseType.FREE ? blurFontAsset : defaultFontAsset;
+             field.fontAsset = licenseType == Nornenor.ZalviBex.Server.LicenseType.FREEMIUM ? blurFontAsset : defaultFontAsset;
         }
     }
 }

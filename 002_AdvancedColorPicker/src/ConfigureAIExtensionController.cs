@@ -3,6 +3,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Nornenor.ZalviBex.Server;
+using Tracking;
 
 /// <summary>
 /// Shows the AI extension popup after checking the installed extension against the fetched
@@ -38,7 +39,7 @@ public class ConfigureAIExtensionController : MonoBehaviour
         // Only Trial and Pro licences ever see the panel; any other licence makes Show a no-op,
         // even when a download or update is pending.
         LicenseType licence = SubscriptionController.GetCapabilities().LicenseType;
-        if (licence == LicenseType.Trial || licence == LicenseType.Pro)
+        if (licence == LicenseType.TRIAL || licence == LicenseType.PREMIUM)
         {
             ConfigureAIExtensionPanel.Show();
             UiEvents.Instance.OnThemeChanged();

@@ -929,7 +929,7 @@ public class ConnectionController : MonoBehaviour
         {
             CancelInvoke(nameof(GetLatestNews));
             stopAltServerThread();
-            handleConnectionButtons(Nornenor.ZalviBex.Server.LicenseType.FREE);
+            handleConnectionButtons(Nornenor.ZalviBex.Server.LicenseType.FREEMIUM);
         }
     }
     /// <summary>
@@ -975,7 +975,7 @@ public class ConnectionController : MonoBehaviour
                                                licenseCapabilities.NoOfAppConnection, licenseCapabilities.NoOfDriverConnection, licenseCapabilities.CapabilityTags, licenseCapabilities.NoOfMCPDriverConnection,
                                                false, null, null);
                     }
-                    Debug.Log("Server started and licenseActivation is: " + SubscriptionPanelController.GetLicenseName(licenseType));
+                    Debug.Log("Server started and licenseActivation is: " + licenseType.GetLicenseName());
                     // Tracks connection counts only when they pass the highest count seen so far.
                     // These maxima persist for the life of this component, across server restarts.
                     Server.DriverConnectedHandler += delegate (int count)
@@ -983,7 +983,7 @@ public class ConnectionController : MonoBehaviour
                         if (maxNoOfDrivers < count)
                         {
                             maxNoOfDrivers = count;
-                            tracker.AddTracker(TrackerCategory.NUMBER_OF_CONNECTIONS, new Details($"usage={count}", "action=driver_connected", $"details={SubscriptionPanelController.GetLicenseName(licenseType)}"));
+                            tracker.AddTracker(TrackerCategory.NUMBER_OF_CONNECTIONS, new Details($"usage={count}", "action=driver_connected", $"details={licenseType.GetLicenseName()}"));
                         }
                     };
 
@@ -992,7 +992,7 @@ public class ConnectionController : MonoBehaviour
                         if (maxNoOfApps < count)
                         {
                             maxNoOfApps = count;
-                            tracker.AddTracker(TrackerCategory.NUMBER_OF_CONNECTIONS, new Details($"usage={count}", "action=app_connected", $"details={SubscriptionPanelController.GetLicenseName(licenseType)}"));
+                            tracker.AddTracker(TrackerCategory.NUMBER_OF_CONNECTIONS, new Details($"usage={count}", "action=app_connected", $"details={licenseType.GetLicenseName()}"));
                         }
                     };
 
@@ -1016,7 +1016,7 @@ public class ConnectionController : MonoBehaviour
 
                     Server.OnPlatformConnected += delegate (string appId, string platform, string gameEngine)
                     {
-                        GameEngine gameEngineEnum = gameEngine.Equals("UNREAL", StringComparison.CurrentCultureIgnoreCase) ? GameEngine.Unreal : gameEngine.Equals("UNITY", StringComparison.CurrentCultureIgnoreCase) ? GameEngine.Unity : GameEngine.Other;
+                        GameEngine gameEngineEnum = gameEngine.Equals("UNREAL", StringComparison.CurrentCultureIgnoreCase) ? GameEngine.UNREAL : gameEngine.Equals("UNITY", StringComparison.CurrentCultureIgnoreCase) ? GameEngine.UNITY : GameEngine.UNKNOWN;
                         connectedAppsController.UpdateAppGameEngine(appId, gameEngineEnum);
                         tracker.AddTracker(TrackerCategory.CONNECTION, new Details("platform=" + platform, "gameEngine=" + gameEngine));
                         // The secure or not-secure status is tracked once per server start. The
@@ -1051,7 +1051,7 @@ public class ConnectionController : MonoBehaviour
                     // Worker threads only set flags and strings. Update copies them into the UI on
                     // the main thread.
                     altServerStatusChanged = true;
-                    var licenseName = SubscriptionPanelController.GetLicenseName(licenseType);
+                    var licenseName = licenseType.GetLicenseName();
                     altDesktopMessageText = "Start your app instrumented with AltTester® SDK and make sure it's connected to AltTester® Server to see it in the list." +
                                             "\n\nYour " + licenseName + " subscription allows you to connect max. " + SubscriptionController.GetCapabilities().NoOfAppConnection + " apps / games at the same time." +
                                             "\n<u><b><link=\"" + CONTACT_US_LINK + "\">Contact us for more connections</link></b></u>";
@@ -1197,7 +1197,7 @@ public class ConnectionController : MonoBehaviour
     {
         switch (licenseType)
         {
-            case Nornenor.ZalviBex.Server.LicenseType.FREE:
+            case Nornenor.ZalviBex.Server.LicenseType.FREEMIUM:
                 if (isProcessingQueue)
                 {
                     // This stops only this component's coroutines; the banner drain keeps running
@@ -1213,7 +1213,7 @@ public class ConnectionController : MonoBehaviour
                 }
                 ProBanner.SetActive(false);
                 break;
-            case Nornenor.ZalviBex.Server.LicenseType.PRO:
+            case Nornenor.ZalviBex.Server.LicenseType.PREMIUM:
                 var controller = new SubscriptionController();
                 if (controller.GetLicenseKey() == "")
                 {
@@ -1238,7 +1238,7 @@ public class ConnectionController : MonoBehaviour
     /// </summary>
     private void changeFreeTrialBanner(int statusCode)
     {
-        if (SubscriptionController.GetCapabilities().LicenseType == LicenseType.FREE)
+        if (SubscriptionController.GetCapabilities().LicenseType == LicenseType.FREEMIUM)
         {
             return;
         }

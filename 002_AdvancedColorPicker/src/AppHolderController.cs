@@ -1,0 +1,62 @@
+using System;
+using Nornenor.ZalviBex.Server;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+
+/// <summary>
+/// One item of the app list. Its connect button selects the app (Instance) and runs the action the
+/// list hands it.
+/// </summary>
+public class AppHolderController : MonoBehaviour
+{
+    public static AppHolderController Instance;
+
+    public TMP_Text NameText;
+    public TMP_Text StatusText;
+    public Button ConnectionButton;
+
+    public string AppId { get; private set; }
+    public string Name { get; private set; }
+    public GameEngine GameEngine { get; set; }
+    private ConnectedAppTags tags;
+
+    public void Init(ConnectedAppTags tags, UnityAction onConnect, bool interactable, LicenseType licenseType)
+    {
+        this.tags = tags;
+        AppId = tags.AppId;
+        Name = tags.Name;
+        GameEngine = Enum.TryParse(tags.GameEngine, true, out GameEngine gameEngine) ? gameEngine : GameEngine.UNKNOWN;
+        NameText.text = string.Format("{0} ({1}, {2})", tags.Name, tags.Platform, tags.AppId);
+        ConnectionButton.onClick.AddListener(() =>
+        {
+            Instance = this;
+            onConnect?.Invoke();
+        });
+        SetConnectionButtonInteractability(interactable);
+        UpdateStatusText();
+    }
+
+    public void SetConnectionButtonInteractability(bool interactable)
+    {
+        ConnectionButton.interactable = interactable;
+    }
+
+    public void SetTextForConnectionButton(string text)
+    {
+        ConnectionButton.GetComponentInChildren<TMP_Text>().text = text;
+    }
+
+    public void UpdateStatusText()
+    {
+        if (tags.OlderVersion)
+        {
+            StatusText.text = "Older SDK version";
+        }
+        else
+        {
+            StatusText.text = (GameEngine == GameEngine.UNKNOWN ? "Checking engine" : GameEngine.ToString()) + (tags.IsInBackground ? ", in background" : "");
+        }
+    }
+}

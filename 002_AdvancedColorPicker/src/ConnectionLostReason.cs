@@ -1,0 +1,11 @@
+namespace AltTesterDesktop.Operations.Runtime
+{
+    public enum ConnectionLostReason
+    {
+        AltServerAborted,
+        GameInBackground,
+        Other,
+        UserDisconnect,
+        AltTesterDesktopDestroyed
+    }
+}

@@ -1,0 +1,25 @@
+// Stand-in for the AltTester SDK's driver log manager: a switch for the SDK's own console logging.
+using System;
+
+namespace AltTester.AltTesterSDK.Driver.Logging
+{
+    public static class DriverLogManager
+    {
+        private static volatile bool logging = true;
+
+        internal static bool IsLogging => logging;
+
+        public static void StopLogging()
+        {
+            logging = false;
+        }
+
+        internal static void Log(string message)
+        {
+            if (logging)
+            {
+                Console.WriteLine("[AltTester SDK] " + message);
+            }
+        }
+    }
+}

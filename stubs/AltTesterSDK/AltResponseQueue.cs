@@ -1,4 +1,4 @@
-// Stand-in for the AltTester SDK's response queue: hands actions from any thread to the thread calling Cycle.
+// Stand-in for the engine scripts' driver SDK's response queue: hands actions from any thread to the thread calling Cycle.
 using System.Collections.Generic;
 
 namespace AltTester.AltTesterSDK.Driver.Communication

@@ -1,4 +1,4 @@
-// Stand-in for the AltTester SDK's driver log manager: a switch for the SDK's own console logging.
+// Stand-in for the engine scripts' driver SDK's driver log manager: a switch for the SDK's own console logging.
 using System;
 
 namespace AltTester.AltTesterSDK.Driver.Logging
@@ -18,7 +18,7 @@ namespace AltTester.AltTesterSDK.Driver.Logging
         {
             if (logging)
             {
-                Console.WriteLine("[AltTester SDK] " + message);
+                Console.WriteLine("[SDK] " + message);
             }
         }
     }

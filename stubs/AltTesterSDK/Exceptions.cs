@@ -1,4 +1,4 @@
-// Stand-in for the AltTester SDK's driver exceptions used by the desktop.
+// Stand-in for the engine scripts' driver SDK's driver exceptions used by the desktop.
 using System;
 
 namespace AltTester.AltTesterSDK.Driver

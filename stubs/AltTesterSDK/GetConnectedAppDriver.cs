@@ -1,5 +1,5 @@
-// Stand-in for the AltTester SDK's connected-apps driver: a WebSocket client that registers with the
-// AltTester server and relays the list of connected apps it sends back.
+// Stand-in for the engine scripts' driver SDK's connected-apps driver: a WebSocket client that registers with the
+// built-in server and relays the list of connected apps it sends back.
 using System;
 using System.Security.Authentication;
 using System.Threading;

@@ -1,4 +1,4 @@
 #!/bin/sh
 # Launcher of the AI extension served by the stand-in back end.
-PORT="${ALTTESTER_PORT:-13000}"
-echo "AI extension 1.0.0 ready for AltTester Desktop on port $PORT"
+PORT="${DESKTOP_PORT:-13000}"
+echo "AI extension 1.0.0 ready for the desktop on port $PORT"

@@ -36,6 +36,7 @@ namespace UnityEngine
 
         public static string version => Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.0.0";
 
+        // The host runs the scripts outside a built player, so it reports the Editor platform.
         public static RuntimePlatform platform =>
             RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsEditor
             : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXEditor
@@ -43,20 +44,11 @@ namespace UnityEngine
 
         public static int targetFrameRate { get; set; } = -1;
 
-        public static void Quit()
-        {
-            Engine.Quit(0);
-        }
+        public static void Quit() => Engine.Quit(0);
 
-        public static void Quit(int exitCode)
-        {
-            Engine.Quit(exitCode);
-        }
+        public static void Quit(int exitCode) => Engine.Quit(exitCode);
 
-        public static void OpenURL(string url)
-        {
-            Debug.Log("Opening URL: " + url);
-        }
+        public static void OpenURL(string url) => Debug.Log("Opening URL: " + url);
 
         internal static void Raise(string condition, string stackTrace, LogType type)
         {
@@ -75,30 +67,16 @@ namespace UnityEngine
     {
         static readonly object gate = new object();
 
-        public static void Log(object message)
-        {
-            Write(message, LogType.Log);
-        }
+        public static void Log(object message) => Write(message, LogType.Log);
 
-        public static void Log(object message, Object context)
-        {
-            Write(message, LogType.Log);
-        }
+        public static void Log(object message, Object context) => Write(message, LogType.Log);
 
-        public static void LogWarning(object message)
-        {
-            Write(message, LogType.Warning);
-        }
+        public static void LogWarning(object message) => Write(message, LogType.Warning);
 
-        public static void LogError(object message)
-        {
-            Write(message, LogType.Error);
-        }
+        public static void LogError(object message) => Write(message, LogType.Error);
 
-        public static void LogException(Exception exception)
-        {
+        public static void LogException(Exception exception) =>
             Write(exception.GetType().Name + ": " + exception.Message, LogType.Exception, exception.StackTrace ?? "");
-        }
 
         static void Write(object message, LogType type, string stackTrace = "")
         {
@@ -128,49 +106,19 @@ namespace UnityEngine
 
         public static void SetFloat(string key, float value) => Set(key, value);
 
-        public static bool HasKey(string key)
-        {
-            lock (values)
-            {
-                return values.ContainsKey(key);
-            }
-        }
+        public static bool HasKey(string key) => Engine.Locked(() => values.ContainsKey(key));
 
-        public static void DeleteKey(string key)
-        {
-            lock (values)
-            {
-                values.Remove(key);
-            }
-        }
+        public static void DeleteKey(string key) => Engine.Locked(() => values.Remove(key));
 
-        public static void DeleteAll()
-        {
-            lock (values)
-            {
-                values.Clear();
-            }
-        }
+        public static void DeleteAll() => Engine.Locked(() => values.Clear());
 
         public static void Save()
         {
         }
 
-        static T Get<T>(string key, T fallback)
-        {
-            lock (values)
-            {
-                return values.TryGetValue(key, out var value) && value is T typed ? typed : fallback;
-            }
-        }
+        static T Get<T>(string key, T fallback) => Engine.Locked(() => values.TryGetValue(key, out var value) && value is T typed ? typed : fallback);
 
-        static void Set(string key, object value)
-        {
-            lock (values)
-            {
-                values[key] = value;
-            }
-        }
+        static void Set(string key, object value) => Engine.Locked(() => values[key] = value);
     }
 
     public static class SystemInfo
@@ -211,6 +159,7 @@ namespace UnityEngine
 
     public static class Resources
     {
+        // Missing art is a blank placeholder: a new instance named after the path's last segment.
         public static Object Load(string path, Type systemTypeInstance)
         {
             var asset = (Object)Activator.CreateInstance(systemTypeInstance, true);
@@ -218,10 +167,7 @@ namespace UnityEngine
             return asset;
         }
 
-        public static T Load<T>(string path) where T : Object
-        {
-            return (T)Load(path, typeof(T));
-        }
+        public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
     }
 
     public static class Screen

@@ -14,43 +14,16 @@ namespace UnityEngine
 
         public virtual string name { get; set; }
 
-        public static GameObject Instantiate(GameObject original)
-        {
-            return Copy(original, null);
-        }
+        public static GameObject Instantiate(GameObject original) => Copy(original, null);
 
-        public static GameObject Instantiate(GameObject original, Transform parent)
-        {
-            return Copy(original, parent);
-        }
+        public static GameObject Instantiate(GameObject original, Transform parent) => Copy(original, parent);
 
-        public static void Destroy(Object obj)
-        {
-            Engine.Destroy(obj, false);
-        }
+        public static void Destroy(Object obj) => Engine.Destroy(obj, false);
 
-        public static void DestroyImmediate(Object obj)
-        {
-            Engine.Destroy(obj, true);
-        }
+        public static void DestroyImmediate(Object obj) => Engine.Destroy(obj, true);
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            lock (Engine.Gate)
-            {
-                foreach (var go in Engine.Objects.Where(o => o.activeInHierarchy))
-                {
-                    foreach (var c in go.components)
-                    {
-                        if (c is T found)
-                        {
-                            return found;
-                        }
-                    }
-                }
-            }
-            return null;
-        }
+        public static T FindObjectOfType<T>() where T : Object =>
+            Engine.Locked(() => Engine.Objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components).OfType<T>().FirstOrDefault());
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -63,13 +36,13 @@ namespace UnityEngine
 
         static GameObject Copy(GameObject original, Transform parent)
         {
-            var sources = new List<GameObject>();
+            // Clones each object and component, then points references into the original hierarchy
+            // at their counterparts and gives every event a fresh instance without listeners.
             var map = new Dictionary<Object, Object>();
             var copies = new List<GameObject>();
             lock (Engine.Gate)
             {
-                Gather(original, sources);
-                foreach (var source in sources)
+                foreach (var source in Gather(original))
                 {
                     var copy = new GameObject(source == original ? source.name + "(Clone)" : source.name, null) { active = source.active };
                     map[source] = copy;
@@ -78,24 +51,19 @@ namespace UnityEngine
                     {
                         var clone = (Component)c.MemberwiseClone();
                         clone.destroyed = false;
-                        if (clone is Transform t)
-                        {
-                            t.children = new List<Transform>();
-                        }
-                        if (clone is MonoBehaviour b)
-                        {
-                            b.started = false;
-                        }
+                        (clone as Transform)?.ResetChildren();
+                        (clone as MonoBehaviour)?.ResetStarted();
                         copy.Attach(clone);
                         map[c] = clone;
                     }
                 }
             }
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
             foreach (var clone in map.Values.OfType<Component>())
             {
                 for (var type = clone.GetType(); type != null; type = type.BaseType)
                 {
-                    foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    foreach (var field in type.GetFields(flags))
                     {
                         var value = field.GetValue(clone);
                         if (value is Events.UnityEventBase)
@@ -109,32 +77,19 @@ namespace UnityEngine
                     }
                 }
             }
-            var root = copies[0].transform;
             lock (Engine.Gate)
             {
-                foreach (var copy in copies.Skip(1))
-                {
-                    copy.transform.parent.children.Add(copy.transform);
-                }
-                root.parentField = null;
-                root.SetParent(parent, false);
+                copies.Skip(1).ToList().ForEach(c => c.transform.parent.children.Add(c.transform));
+                copies[0].transform.parentField = null;
+                copies[0].transform.SetParent(parent, false);
                 Engine.Objects.AddRange(copies);
             }
-            foreach (var b in copies.SelectMany(c => c.components).OfType<MonoBehaviour>().ToList())
-            {
-                Engine.Call(b, "Awake");
-            }
+            copies.SelectMany(c => c.components).OfType<MonoBehaviour>().ToList().ForEach(b => Engine.Call(b, "Awake"));
             return copies[0];
         }
 
-        static void Gather(GameObject go, List<GameObject> into)
-        {
-            into.Add(go);
-            foreach (var child in go.transform.children)
-            {
-                Gather(child.gameObject, into);
-            }
-        }
+        static IEnumerable<GameObject> Gather(GameObject go) =>
+            new[] { go }.Concat(go.transform.children.ToList().SelectMany(c => Gather(c.gameObject)));
     }
 
     public class GameObject : Object
@@ -146,10 +101,7 @@ namespace UnityEngine
         public GameObject(string name)
             : this(name, new RectTransform())
         {
-            lock (Engine.Gate)
-            {
-                Engine.Objects.Add(this);
-            }
+            Engine.Locked(() => Engine.Objects.Add(this));
         }
 
         internal GameObject(string name, Transform transform)
@@ -165,30 +117,11 @@ namespace UnityEngine
 
         public bool activeSelf => active;
 
-        public bool activeInHierarchy
-        {
-            get
-            {
-                for (var t = transform; t != null; t = t.parent)
-                {
-                    if (!t.gameObject.active)
-                    {
-                        return false;
-                    }
-                }
-                return true;
-            }
-        }
+        public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
-        public void SetActive(bool value)
-        {
-            active = value;
-        }
+        public void SetActive(bool value) => active = value;
 
-        public T AddComponent<T>() where T : Component
-        {
-            return (T)AddComponent(typeof(T));
-        }
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type componentType)
         {
@@ -201,32 +134,18 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>()
-        {
-            lock (Engine.Gate)
-            {
-                return components.OfType<T>().FirstOrDefault();
-            }
-        }
+        public T GetComponent<T>() => Engine.Locked(() => components.OfType<T>().FirstOrDefault());
 
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            return Collect<T>(includeInactive, true).FirstOrDefault();
-        }
+        public T GetComponentInChildren<T>(bool includeInactive = false) => Collect<T>(includeInactive).FirstOrDefault();
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
-        {
-            return Collect<T>(includeInactive, false).ToArray();
-        }
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Collect<T>(includeInactive).ToArray();
 
         public static GameObject Find(string name)
         {
+            // "A/B/C" matches C under B under A; a leading "/" puts A at the root.
             var anchored = name.StartsWith("/");
             var parts = name.TrimStart('/').Split('/');
-            lock (Engine.Gate)
-            {
-                return Engine.Objects.FirstOrDefault(o => o.activeInHierarchy && Matches(o.transform, parts, anchored));
-            }
+            return Engine.Locked(() => Engine.Objects.FirstOrDefault(o => o.activeInHierarchy && Matches(o.transform, parts, anchored)));
         }
 
         static bool Matches(Transform t, string[] parts, bool anchored)
@@ -244,48 +163,15 @@ namespace UnityEngine
         internal void Attach(Component c)
         {
             c.gameObject = this;
-            lock (Engine.Gate)
-            {
-                components.Add(c);
-            }
-            if (transform == null && c is Transform t)
-            {
-                transform = t;
-            }
+            Engine.Locked(() => components.Add(c));
+            transform = transform ?? c as Transform;
         }
 
-        List<T> Collect<T>(bool includeInactive, bool firstOnly)
-        {
-            var found = new List<T>();
-            lock (Engine.Gate)
-            {
-                if (includeInactive || activeInHierarchy)
-                {
-                    Walk(found, includeInactive, firstOnly);
-                }
-            }
-            return found;
-        }
+        List<T> Collect<T>(bool includeInactive) =>
+            Engine.Locked(() => includeInactive || activeInHierarchy ? Walk<T>(includeInactive).ToList() : new List<T>());
 
-        bool Walk<T>(List<T> found, bool includeInactive, bool firstOnly)
-        {
-            foreach (var c in components.OfType<T>())
-            {
-                found.Add(c);
-                if (firstOnly)
-                {
-                    return true;
-                }
-            }
-            foreach (var child in transform.children)
-            {
-                if ((includeInactive || child.gameObject.active) && child.gameObject.Walk(found, includeInactive, firstOnly))
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
+        IEnumerable<T> Walk<T>(bool includeInactive) => components.OfType<T>().Concat(transform.children
+            .Where(c => includeInactive || c.gameObject.active).SelectMany(c => c.gameObject.Walk<T>(includeInactive)));
     }
 
     public class Component : Object
@@ -303,27 +189,15 @@ namespace UnityEngine
                 {
                     gameObject.name = value;
                 }
-                else
-                {
-                    base.name = value;
-                }
+                base.name = value;
             }
         }
 
-        public T GetComponent<T>()
-        {
-            return gameObject.GetComponent<T>();
-        }
+        public T GetComponent<T>() => gameObject.GetComponent<T>();
 
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            return gameObject.GetComponentInChildren<T>(includeInactive);
-        }
+        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
-        {
-            return gameObject.GetComponentsInChildren<T>(includeInactive);
-        }
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -335,30 +209,17 @@ namespace UnityEngine
     {
         internal bool started;
 
-        public Coroutine StartCoroutine(IEnumerator routine)
-        {
-            return Engine.StartCoroutine(this, routine);
-        }
+        public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
 
-        public void StopAllCoroutines()
-        {
-            Engine.StopCoroutines(this);
-        }
+        public void StopAllCoroutines() => Engine.StopCoroutines(this);
 
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            Engine.AddRepeat(this, methodName, time, repeatRate);
-        }
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddRepeat(this, methodName, time, repeatRate);
 
-        public void CancelInvoke(string methodName)
-        {
-            Engine.CancelRepeats(this, methodName);
-        }
+        public void CancelInvoke(string methodName) => Engine.CancelRepeats(this, methodName);
 
-        public void CancelInvoke()
-        {
-            Engine.CancelRepeats(this, null);
-        }
+        public void CancelInvoke() => Engine.CancelRepeats(this, null);
+
+        internal void ResetStarted() => started = false;
     }
 
     public class Transform : Component
@@ -372,16 +233,7 @@ namespace UnityEngine
             set => SetParent(value);
         }
 
-        public int childCount
-        {
-            get
-            {
-                lock (Engine.Gate)
-                {
-                    return children.Count;
-                }
-            }
-        }
+        public int childCount => Engine.Locked(() => children.Count);
 
         public Vector3 localPosition { get; set; }
 
@@ -391,10 +243,7 @@ namespace UnityEngine
             set => localPosition = parentField == null ? value : value - parentField.position;
         }
 
-        public void SetParent(Transform parent)
-        {
-            SetParent(parent, true);
-        }
+        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -411,26 +260,12 @@ namespace UnityEngine
             }
         }
 
-        public Transform GetChild(int index)
-        {
-            lock (Engine.Gate)
-            {
-                return children[index];
-            }
-        }
+        public Transform GetChild(int index) => Engine.Locked(() => children[index]);
 
-        public Transform Find(string n)
-        {
-            var t = this;
-            lock (Engine.Gate)
-            {
-                foreach (var part in n.Split('/'))
-                {
-                    t = t?.children.FirstOrDefault(c => c.gameObject.name == part);
-                }
-            }
-            return t;
-        }
+        public Transform Find(string n) =>
+            Engine.Locked(() => n.Split('/').Aggregate(this, (t, part) => t?.children.FirstOrDefault(c => c.gameObject.name == part)));
+
+        internal void ResetChildren() => children = new List<Transform>();
     }
 
     public class RectTransform : Transform

@@ -27,10 +27,7 @@ namespace UnityEngine
     {
         internal readonly float seconds;
 
-        public WaitForSeconds(float seconds)
-        {
-            this.seconds = seconds;
-        }
+        public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -52,6 +49,7 @@ namespace UnityEngine
 
         internal void Step()
         {
+            // A yielded IEnumerator runs nested on top of the stack; the outer one resumes when it ends.
             steppedFrame = Engine.frame;
             awaited = null;
             while (!done)
@@ -68,29 +66,23 @@ namespace UnityEngine
                 }
                 catch (Exception e)
                 {
-                    Debug.LogException(e);
                     done = true;
+                    Debug.LogException(e);
                     return;
                 }
-                switch (top.Current)
+                if (top.Current is IEnumerator inner)
                 {
-                    case IEnumerator inner:
-                        stack.Push(inner);
-                        break;
-                    case WaitForSeconds wait:
-                        resumeAt = Time.time + wait.seconds;
-                        return;
-                    case Coroutine other:
-                        awaited = other;
-                        return;
-                    default:
-                        return;
+                    stack.Push(inner);
+                    continue;
                 }
+                resumeAt = top.Current is WaitForSeconds wait ? Time.time + wait.seconds : 0;
+                awaited = top.Current as Coroutine;
+                return;
             }
         }
     }
 
-    /// <summary>The frame loop of the stand-in: the host program and tests drive the scripts with it.</summary>
+    /// <summary>The frame loop of the stand-in; the host program and tests drive the scripts with it.</summary>
     public static class Engine
     {
         internal static readonly object Gate = new object();
@@ -98,7 +90,7 @@ namespace UnityEngine
         internal static int frame;
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly List<Repeat> repeats = new List<Repeat>();
-        static readonly List<Object> doomed = new List<Object>();
+        static List<Object> doomed = new List<Object>();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         static readonly LoopContext context = new LoopContext();
         static List<(SendOrPostCallback, object)> posted = new List<(SendOrPostCallback, object)>();
@@ -121,41 +113,15 @@ namespace UnityEngine
         public static bool RunUntil(Func<bool> condition, double timeoutSeconds)
         {
             var watch = Stopwatch.StartNew();
-            var was = running;
-            running = true;
-            try
-            {
-                while (!condition())
-                {
-                    if (quit || watch.Elapsed.TotalSeconds >= timeoutSeconds)
-                    {
-                        return false;
-                    }
-                    Frame();
-                }
-                return true;
-            }
-            finally
-            {
-                running = was;
-            }
+            var met = false;
+            Loop(() => (met = condition()) || quit || watch.Elapsed.TotalSeconds >= timeoutSeconds);
+            return met;
         }
 
         public static void RunFrames(int count)
         {
-            var was = running;
-            running = true;
-            try
-            {
-                for (var i = 0; i < count && !quit; i++)
-                {
-                    Frame();
-                }
-            }
-            finally
-            {
-                running = was;
-            }
+            var left = count;
+            Loop(() => left-- <= 0 || quit);
         }
 
         public static void Reset()
@@ -168,7 +134,7 @@ namespace UnityEngine
                 coroutines.Clear();
                 repeats.Clear();
                 doomed.Clear();
-                posted = new List<(SendOrPostCallback, object)>();
+                posted.Clear();
                 pendingScene = null;
                 clock = null;
                 frame = 0;
@@ -177,20 +143,49 @@ namespace UnityEngine
             quitting = 0;
             quit = false;
             ExitCode = 0;
-            Time.time = 0;
-            Time.deltaTime = 0;
+            Time.time = Time.deltaTime = 0;
             Application.targetFrameRate = -1;
             EventSystem.current = null;
             SceneManager.Activate("");
         }
 
-        static void Frame()
+        internal static T Locked<T>(Func<T> read)
         {
             lock (Gate)
             {
-                clock = clock ?? Stopwatch.StartNew();
-                frame++;
+                return read();
             }
+        }
+
+        internal static void Locked(Action change)
+        {
+            lock (Gate)
+            {
+                change();
+            }
+        }
+
+        static void Loop(Func<bool> stop)
+        {
+            var was = running;
+            running = true;
+            try
+            {
+                while (!stop())
+                {
+                    Frame();
+                }
+            }
+            finally
+            {
+                running = was;
+            }
+        }
+
+        static void Frame()
+        {
+            Locked(() => frame++);
+            clock = clock ?? Stopwatch.StartNew();
             var start = clock.Elapsed.TotalSeconds;
             Time.deltaTime = frame == 1 ? 0 : (float)start - Time.time;
             Time.time = (float)start;
@@ -198,66 +193,26 @@ namespace UnityEngine
             SynchronizationContext.SetSynchronizationContext(context);
             try
             {
-                List<(SendOrPostCallback, object)> callbacks;
-                lock (Gate)
-                {
-                    callbacks = posted;
-                    posted = new List<(SendOrPostCallback, object)>();
-                }
-                foreach (var (callback, state) in callbacks)
-                {
-                    Guard(() => callback(state));
-                }
-                List<MonoBehaviour> behaviours;
-                lock (Gate)
-                {
-                    behaviours = Objects.SelectMany(o => o.components).OfType<MonoBehaviour>().ToList();
-                }
+                var callbacks = Locked(() => Take(ref posted));
+                callbacks.ForEach(p => Guard(() => p.Item1(p.Item2)));
+                var behaviours = Behaviours();
                 foreach (var b in behaviours.Where(b => Live(b) && !b.started))
                 {
                     b.started = true;
                     Call(b, "Start");
                 }
-                foreach (var b in behaviours.Where(b => Live(b) && b.started))
+                behaviours.Where(b => Live(b) && b.started).ToList().ForEach(b => Call(b, "Update"));
+                var routines = Locked(() => coroutines.ToArray());
+                var due = Locked(() => repeats.Where(r => Time.time >= r.next).ToArray());
+                routines.Where(c => c.Due).ToList().ForEach(Step);
+                foreach (var r in due.Where(r => Locked(() => repeats.Contains(r))))
                 {
-                    Call(b, "Update");
-                }
-                Coroutine[] routines;
-                Repeat[] due;
-                lock (Gate)
-                {
-                    routines = coroutines.ToArray();
-                    due = repeats.Where(r => Time.time >= r.next).ToArray();
-                }
-                foreach (var c in routines.Where(c => c.Due))
-                {
-                    Step(c);
-                }
-                foreach (var r in due)
-                {
-                    lock (Gate)
-                    {
-                        if (!repeats.Contains(r))
-                        {
-                            continue;
-                        }
-                        r.next += r.rate;
-                    }
+                    r.next += r.rate;
                     Call(r.owner, r.method);
                 }
-                Object[] dying;
-                string scene;
-                lock (Gate)
-                {
-                    dying = doomed.ToArray();
-                    doomed.Clear();
-                    scene = pendingScene;
-                    pendingScene = null;
-                }
-                foreach (var o in dying)
-                {
-                    Destroy(o, true);
-                }
+                var dying = Locked(() => Take(ref doomed));
+                var scene = Locked(() => Interlocked.Exchange(ref pendingScene, null));
+                dying.ForEach(o => Destroy(o, true));
                 if (scene != null)
                 {
                     Guard(() => SceneManager.Load(scene));
@@ -267,42 +222,32 @@ namespace UnityEngine
             {
                 SynchronizationContext.SetSynchronizationContext(previous);
             }
-            var rate = Application.targetFrameRate > 0 ? Application.targetFrameRate : 100;
-            var rest = 1.0 / rate - (clock.Elapsed.TotalSeconds - start);
-            if (rest > 0)
-            {
-                Thread.Sleep(TimeSpan.FromSeconds(rest));
-            }
+            var rest = 1.0 / (Application.targetFrameRate > 0 ? Application.targetFrameRate : 100) - (clock.Elapsed.TotalSeconds - start);
+            Thread.Sleep(TimeSpan.FromSeconds(Math.Max(rest, 0)));
         }
 
-        static bool Live(MonoBehaviour b)
+        static List<T> Take<T>(ref List<T> list)
         {
-            return !b.destroyed && b.enabled && !b.gameObject.destroyed && b.gameObject.activeInHierarchy;
+            var taken = list;
+            list = new List<T>();
+            return taken;
         }
+
+        static List<MonoBehaviour> Behaviours() => Locked(() => Objects.SelectMany(o => o.components).OfType<MonoBehaviour>().ToList());
+
+        static bool Live(MonoBehaviour b) => !b.destroyed && b.enabled && !b.gameObject.destroyed && b.gameObject.activeInHierarchy;
 
         static void Guard(Action action)
-        {
-            try
-            {
-                action();
-            }
-            catch (TargetInvocationException e) when (e.InnerException != null)
-            {
-                Debug.LogException(e.InnerException);
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
-            }
-        }
-
-        static void WithContext(Action action)
         {
             var previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(context);
             try
             {
-                Guard(action);
+                action();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e is TargetInvocationException && e.InnerException != null ? e.InnerException : e);
             }
             finally
             {
@@ -310,21 +255,19 @@ namespace UnityEngine
             }
         }
 
-        internal static void Call(MonoBehaviour target, string methodName)
-        {
-            Call(target, Method(target.GetType(), methodName));
-        }
+        internal static void Call(MonoBehaviour target, string methodName) => Call(target, Method(target.GetType(), methodName));
 
         static void Call(MonoBehaviour target, MethodInfo method)
         {
             if (method != null)
             {
-                WithContext(() => method.Invoke(target, null));
+                Guard(() => method.Invoke(target, null));
             }
         }
 
         static MethodInfo Method(Type type, string name)
         {
+            // Lifecycle and invoked methods may have any access level and may be declared on a base class.
             lock (methods)
             {
                 if (!methods.TryGetValue((type, name), out var found))
@@ -342,41 +285,28 @@ namespace UnityEngine
 
         static void Step(Coroutine c)
         {
-            WithContext(c.Step);
+            Guard(c.Step);
             if (c.done)
             {
-                lock (Gate)
-                {
-                    coroutines.Remove(c);
-                }
+                Locked(() => coroutines.Remove(c));
             }
         }
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
             var c = new Coroutine(owner, routine);
-            WithContext(c.Step);
-            lock (Gate)
+            Guard(c.Step);
+            Locked(() =>
             {
                 if (!c.done && !owner.destroyed)
                 {
                     coroutines.Add(c);
                 }
-            }
+            });
             return c;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            lock (Gate)
-            {
-                foreach (var c in coroutines.Where(c => c.owner == owner))
-                {
-                    c.done = true;
-                }
-                coroutines.RemoveAll(c => c.owner == owner);
-            }
-        }
+        internal static void StopCoroutines(MonoBehaviour owner) => Locked(() => coroutines.RemoveAll(c => c.owner == owner && (c.done = true)));
 
         internal static void AddRepeat(MonoBehaviour owner, string methodName, float time, float repeatRate)
         {
@@ -386,116 +316,54 @@ namespace UnityEngine
                 Debug.LogError("Trying to Invoke method: " + owner.GetType().Name + "." + methodName + " couldn't be called.");
                 return;
             }
-            lock (Gate)
-            {
-                repeats.Add(new Repeat { owner = owner, method = method, next = Time.time + time, rate = repeatRate });
-            }
+            Locked(() => repeats.Add(new Repeat { owner = owner, method = method, next = Time.time + time, rate = repeatRate }));
         }
 
-        internal static void CancelRepeats(MonoBehaviour owner, string methodName)
-        {
-            lock (Gate)
-            {
-                repeats.RemoveAll(r => r.owner == owner && (methodName == null || r.method.Name == methodName));
-            }
-        }
+        internal static void CancelRepeats(MonoBehaviour owner, string methodName) =>
+            Locked(() => repeats.RemoveAll(r => r.owner == owner && (methodName == null || r.method.Name == methodName)));
 
         internal static void Quit(int exitCode)
         {
-            if (Interlocked.Exchange(ref quitting, 1) == 1)
+            // Only the first request counts; OnApplicationQuit runs on the calling thread.
+            if (Interlocked.Exchange(ref quitting, 1) == 0)
             {
-                return;
-            }
-            ExitCode = exitCode;
-            List<MonoBehaviour> behaviours;
-            lock (Gate)
-            {
-                behaviours = Objects.SelectMany(o => o.components).OfType<MonoBehaviour>().ToList();
-            }
-            foreach (var b in behaviours.Where(b => !b.destroyed))
-            {
-                Call(b, "OnApplicationQuit");
-            }
-            quit = true;
-        }
-
-        internal static bool DeferScene(string sceneName)
-        {
-            lock (Gate)
-            {
-                if (running)
-                {
-                    pendingScene = sceneName;
-                }
-                return running;
+                ExitCode = exitCode;
+                Behaviours().Where(b => !b.destroyed).ToList().ForEach(b => Call(b, "OnApplicationQuit"));
+                quit = true;
             }
         }
 
-        internal static void DestroyRoots(bool all)
-        {
-            GameObject[] roots;
-            lock (Gate)
-            {
-                roots = Objects.Where(o => o.transform.parent == null && (all || !o.keep)).ToArray();
-            }
-            foreach (var root in roots)
-            {
-                Destroy(root, true);
-            }
-        }
+        internal static bool DeferScene(string sceneName) => Locked(() => running && (pendingScene = sceneName) != null);
+
+        internal static void DestroyRoots(bool all) =>
+            Locked(() => Objects.Where(o => o.transform.parent == null && (all || !o.keep)).ToList()).ForEach(o => Destroy(o, true));
 
         internal static void Destroy(Object target, bool now)
         {
-            if (target == null || target.destroyed)
+            if (target == null || target.destroyed || target is Transform)
             {
                 return;
             }
             if (!now)
             {
-                lock (Gate)
-                {
-                    doomed.Add(target);
-                }
+                Locked(() => doomed.Add(target));
                 return;
             }
+            target.destroyed = true;
             if (target is GameObject go)
             {
-                go.destroyed = true;
-                Component[] parts;
-                Transform[] children;
-                lock (Gate)
-                {
-                    parts = go.components.ToArray();
-                    children = go.transform.children.ToArray();
-                }
-                foreach (var c in parts)
-                {
-                    Retire(c);
-                }
-                foreach (var child in children)
-                {
-                    Destroy(child.gameObject, true);
-                }
-                lock (Gate)
+                Locked(() => go.components.ToList()).ForEach(Retire);
+                Locked(() => go.transform.children.ToList()).ForEach(t => Destroy(t.gameObject, true));
+                Locked(() =>
                 {
                     go.transform.parent?.children.Remove(go.transform);
                     Objects.Remove(go);
-                }
+                });
             }
             else if (target is Component c)
             {
-                if (!(c is Transform))
-                {
-                    lock (Gate)
-                    {
-                        c.gameObject.components.Remove(c);
-                    }
-                    Retire(c);
-                }
-            }
-            else
-            {
-                target.destroyed = true;
+                Locked(() => c.gameObject.components.Remove(c));
+                Retire(c);
             }
         }
 
@@ -510,14 +378,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void Post(SendOrPostCallback callback, object state)
-        {
-            lock (Gate)
-            {
-                posted.Add((callback, state));
-            }
-        }
-
         sealed class Repeat
         {
             public MonoBehaviour owner;
@@ -528,15 +388,10 @@ namespace UnityEngine
 
         sealed class LoopContext : SynchronizationContext
         {
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                Engine.Post(d, state);
-            }
+            // Callbacks posted from any thread run at the start of the next frame on the loop thread.
+            public override void Post(SendOrPostCallback d, object state) => Locked(() => posted.Add((d, state)));
 
-            public override SynchronizationContext CreateCopy()
-            {
-                return this;
-            }
+            public override SynchronizationContext CreateCopy() => this;
         }
     }
 }

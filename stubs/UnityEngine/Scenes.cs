@@ -2,6 +2,7 @@
 // this project's scripts.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
@@ -14,10 +15,7 @@ namespace UnityEngine.SceneManagement
 
     public struct Scene
     {
-        internal Scene(string name)
-        {
-            this.name = name;
-        }
+        internal Scene(string name) => this.name = name;
 
         public string name { get; }
     }
@@ -28,11 +26,9 @@ namespace UnityEngine.SceneManagement
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
-        public static Scene GetActiveScene()
-        {
-            return new Scene(active);
-        }
+        public static Scene GetActiveScene() => new Scene(active);
 
+        // Inside the frame loop the load happens at the end of the frame, otherwise at once.
         public static void LoadScene(string sceneName)
         {
             if (!Engine.DeferScene(sceneName))
@@ -48,10 +44,7 @@ namespace UnityEngine.SceneManagement
             sceneLoaded?.Invoke(new Scene(sceneName), LoadSceneMode.Single);
         }
 
-        internal static void Activate(string sceneName)
-        {
-            active = sceneName;
-        }
+        internal static void Activate(string sceneName) => active = sceneName;
     }
 }
 
@@ -67,37 +60,13 @@ namespace UnityEngine.Events
     {
         readonly List<Delegate> listeners = new List<Delegate>();
 
-        public void RemoveAllListeners()
-        {
-            lock (listeners)
-            {
-                listeners.Clear();
-            }
-        }
+        public void RemoveAllListeners() => Engine.Locked(() => listeners.Clear());
 
-        internal void Add(Delegate call)
-        {
-            lock (listeners)
-            {
-                listeners.Add(call);
-            }
-        }
+        internal void Add(Delegate call) => Engine.Locked(() => listeners.Add(call));
 
-        internal void Remove(Delegate call)
-        {
-            lock (listeners)
-            {
-                listeners.Remove(call);
-            }
-        }
+        internal void Remove(Delegate call) => Engine.Locked(() => listeners.Remove(call));
 
-        internal Delegate[] Listeners()
-        {
-            lock (listeners)
-            {
-                return listeners.ToArray();
-            }
-        }
+        internal IEnumerable<T> Listeners<T>() => Engine.Locked(() => listeners.ToArray()).Cast<T>();
     }
 
     public class UnityEvent : UnityEventBase
@@ -108,7 +77,7 @@ namespace UnityEngine.Events
 
         public void Invoke()
         {
-            foreach (UnityAction call in Listeners())
+            foreach (var call in Listeners<UnityAction>())
             {
                 call();
             }
@@ -123,7 +92,7 @@ namespace UnityEngine.Events
 
         public void Invoke(T0 arg0)
         {
-            foreach (UnityAction<T0> call in Listeners())
+            foreach (var call in Listeners<UnityAction<T0>>())
             {
                 call(arg0);
             }

@@ -31,9 +31,7 @@ namespace UnityEngine
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
-
         public static event LogCallback logMessageReceived;
-
         public static string version => Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.0.0";
 
         // The host runs the scripts outside a built player, so it reports the Editor platform.
@@ -43,11 +41,8 @@ namespace UnityEngine
             : RuntimePlatform.LinuxEditor;
 
         public static int targetFrameRate { get; set; } = -1;
-
         public static void Quit() => Engine.Quit(0);
-
         public static void Quit(int exitCode) => Engine.Quit(exitCode);
-
         public static void OpenURL(string url) => Debug.Log("Opening URL: " + url);
 
         internal static void Raise(string condition, string stackTrace, LogType type)
@@ -66,13 +61,9 @@ namespace UnityEngine
     public static class Debug
     {
         static readonly object gate = new object();
-
         public static void Log(object message) => Write(message, LogType.Log);
-
         public static void Log(object message, Object context) => Write(message, LogType.Log);
-
         public static void LogWarning(object message) => Write(message, LogType.Warning);
-
         public static void LogError(object message) => Write(message, LogType.Error);
 
         public static void LogException(Exception exception) =>
@@ -93,23 +84,14 @@ namespace UnityEngine
     public static class PlayerPrefs
     {
         static readonly Dictionary<string, object> values = new Dictionary<string, object>();
-
         public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
-
         public static void SetString(string key, string value) => Set(key, value);
-
         public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
-
         public static void SetInt(string key, int value) => Set(key, value);
-
         public static float GetFloat(string key, float defaultValue = 0) => Get(key, defaultValue);
-
         public static void SetFloat(string key, float value) => Set(key, value);
-
         public static bool HasKey(string key) => Engine.Locked(() => values.ContainsKey(key));
-
         public static void DeleteKey(string key) => Engine.Locked(() => values.Remove(key));
-
         public static void DeleteAll() => Engine.Locked(() => values.Clear());
 
         public static void Save()
@@ -117,7 +99,6 @@ namespace UnityEngine
         }
 
         static T Get<T>(string key, T fallback) => Engine.Locked(() => values.TryGetValue(key, out var value) && value is T typed ? typed : fallback);
-
         static void Set(string key, object value) => Engine.Locked(() => values[key] = value);
     }
 
@@ -134,7 +115,6 @@ namespace UnityEngine
             long.TryParse(Field("/proc/meminfo", "MemTotal")?.Split(' ')[0], out var kb) ? (int)(kb / 1024) : 0;
 
         public static string graphicsDeviceName => "Null Device";
-
         public static int graphicsMemorySize => 0;
 
         static string Field(string file, string key)
@@ -173,7 +153,6 @@ namespace UnityEngine
     public static class Screen
     {
         public static int width => 1920;
-
         public static int height => 1080;
     }
 

@@ -15,11 +15,8 @@ namespace UnityEngine
         public virtual string name { get; set; }
 
         public static GameObject Instantiate(GameObject original) => Copy(original, null);
-
         public static GameObject Instantiate(GameObject original, Transform parent) => Copy(original, parent);
-
         public static void Destroy(Object obj) => Engine.Destroy(obj, false);
-
         public static void DestroyImmediate(Object obj) => Engine.Destroy(obj, true);
 
         public static T FindObjectOfType<T>() where T : Object =>
@@ -116,11 +113,8 @@ namespace UnityEngine
         public Transform transform { get; private set; }
 
         public bool activeSelf => active;
-
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
         public void SetActive(bool value) => active = value;
-
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type componentType)
@@ -135,9 +129,7 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => Engine.Locked(() => components.OfType<T>().FirstOrDefault());
-
         public T GetComponentInChildren<T>(bool includeInactive = false) => Collect<T>(includeInactive).FirstOrDefault();
-
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Collect<T>(includeInactive).ToArray();
 
         public static GameObject Find(string name)
@@ -194,9 +186,7 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
-
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
@@ -208,17 +198,11 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool started;
-
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-
         public void StopAllCoroutines() => Engine.StopCoroutines(this);
-
         public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddRepeat(this, methodName, time, repeatRate);
-
         public void CancelInvoke(string methodName) => Engine.CancelRepeats(this, methodName);
-
         public void CancelInvoke() => Engine.CancelRepeats(this, null);
-
         internal void ResetStarted() => started = false;
     }
 

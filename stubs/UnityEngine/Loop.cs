@@ -26,7 +26,6 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float seconds;
-
         public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
@@ -189,41 +188,35 @@ namespace UnityEngine
             var start = clock.Elapsed.TotalSeconds;
             Time.deltaTime = frame == 1 ? 0 : (float)start - Time.time;
             Time.time = (float)start;
-            var previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(context);
-            try
-            {
-                var callbacks = Locked(() => Take(ref posted));
-                callbacks.ForEach(p => Guard(() => p.Item1(p.Item2)));
-                var behaviours = Behaviours();
-                foreach (var b in behaviours.Where(b => Live(b) && !b.started))
-                {
-                    b.started = true;
-                    Call(b, "Start");
-                }
-                behaviours.Where(b => Live(b) && b.started).ToList().ForEach(b => Call(b, "Update"));
-                var routines = Locked(() => coroutines.ToArray());
-                var due = Locked(() => repeats.Where(r => Time.time >= r.next).ToArray());
-                routines.Where(c => c.Due).ToList().ForEach(Step);
-                foreach (var r in due.Where(r => Locked(() => repeats.Contains(r))))
-                {
-                    r.next += r.rate;
-                    Call(r.owner, r.method);
-                }
-                var dying = Locked(() => Take(ref doomed));
-                var scene = Locked(() => Interlocked.Exchange(ref pendingScene, null));
-                dying.ForEach(o => Destroy(o, true));
-                if (scene != null)
-                {
-                    Guard(() => SceneManager.Load(scene));
-                }
-            }
-            finally
-            {
-                SynchronizationContext.SetSynchronizationContext(previous);
-            }
+            Guard(FrameWork);
             var rest = 1.0 / (Application.targetFrameRate > 0 ? Application.targetFrameRate : 100) - (clock.Elapsed.TotalSeconds - start);
             Thread.Sleep(TimeSpan.FromSeconds(Math.Max(rest, 0)));
+        }
+
+        static void FrameWork()
+        {
+            Locked(() => Take(ref posted)).ForEach(p => Guard(() => p.Item1(p.Item2)));
+            var behaviours = Behaviours();
+            foreach (var b in behaviours.Where(b => Live(b) && !b.started))
+            {
+                b.started = true;
+                Call(b, "Start");
+            }
+            behaviours.Where(b => Live(b) && b.started).ToList().ForEach(b => Call(b, "Update"));
+            var routines = Locked(() => coroutines.ToArray());
+            var due = Locked(() => repeats.Where(r => Time.time >= r.next).ToArray());
+            routines.Where(c => c.Due).ToList().ForEach(Step);
+            foreach (var r in due.Where(r => Locked(() => repeats.Contains(r))))
+            {
+                r.next += r.rate;
+                Call(r.owner, r.method);
+            }
+            Locked(() => Take(ref doomed)).ForEach(o => Destroy(o, true));
+            var scene = Interlocked.Exchange(ref pendingScene, null);
+            if (scene != null)
+            {
+                Guard(() => SceneManager.Load(scene));
+            }
         }
 
         static List<T> Take<T>(ref List<T> list)
@@ -234,7 +227,6 @@ namespace UnityEngine
         }
 
         static List<MonoBehaviour> Behaviours() => Locked(() => Objects.SelectMany(o => o.components).OfType<MonoBehaviour>().ToList());
-
         static bool Live(MonoBehaviour b) => !b.destroyed && b.enabled && !b.gameObject.destroyed && b.gameObject.activeInHierarchy;
 
         static void Guard(Action action)

@@ -23,9 +23,7 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         static string active = "";
-
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-
         public static Scene GetActiveScene() => new Scene(active);
 
         // Inside the frame loop the load happens at the end of the frame, otherwise at once.
@@ -59,20 +57,15 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         readonly List<Delegate> listeners = new List<Delegate>();
-
         public void RemoveAllListeners() => Engine.Locked(() => listeners.Clear());
-
         internal void Add(Delegate call) => Engine.Locked(() => listeners.Add(call));
-
         internal void Remove(Delegate call) => Engine.Locked(() => listeners.Remove(call));
-
         internal IEnumerable<T> Listeners<T>() => Engine.Locked(() => listeners.ToArray()).Cast<T>();
     }
 
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Add(call);
-
         public void RemoveListener(UnityAction call) => Remove(call);
 
         public void Invoke()
@@ -87,7 +80,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-
         public void RemoveListener(UnityAction<T0> call) => Remove(call);
 
         public void Invoke(T0 arg0)

@@ -102,7 +102,6 @@ namespace TMPro
     public static class TMP_Settings
     {
         static readonly Lazy<TMP_FontAsset> font = new Lazy<TMP_FontAsset>(() => new TMP_FontAsset { name = "Default" });
-
         public static TMP_FontAsset defaultFontAsset => font.Value;
     }
 
@@ -122,7 +121,6 @@ namespace TMPro
         TMP_FontAsset fontAssetValue;
 
         public string text { get; set; } = "";
-
         public SubmitEvent onEndEdit { get; } = new SubmitEvent();
 
         public TMP_Text textComponent { get; set; }

@@ -31,7 +31,9 @@ namespace UnityEngine
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
         public static event LogCallback logMessageReceived;
+
         public static string version => Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.0.0";
 
         // The host runs the scripts outside a built player, so it reports the Editor platform.

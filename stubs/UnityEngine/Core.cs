@@ -49,7 +49,7 @@ namespace UnityEngine
                         var clone = (Component)c.MemberwiseClone();
                         clone.destroyed = false;
                         (clone as Transform)?.ResetChildren();
-                        (clone as MonoBehaviour)?.ResetStarted();
+                        (clone as MonoBehaviour)?.ResetLifecycle();
                         copy.Attach(clone);
                         map[c] = clone;
                     }
@@ -81,7 +81,7 @@ namespace UnityEngine
                 copies[0].transform.SetParent(parent, false);
                 Engine.Objects.AddRange(copies);
             }
-            copies.SelectMany(c => c.components).OfType<MonoBehaviour>().ToList().ForEach(b => Engine.Call(b, "Awake"));
+            copies[0].WakeUp();
             return copies[0];
         }
 
@@ -114,18 +114,32 @@ namespace UnityEngine
 
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => active = value;
+        public void SetActive(bool value)
+        {
+            active = value;
+            WakeUp();
+        }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type componentType)
         {
             var c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
-            if (c is MonoBehaviour b)
+            WakeUp();
+            return c;
+        }
+
+        /// <summary>
+        /// Runs Awake once on each behaviour of this object and its children that is active in the
+        /// hierarchy, so a behaviour added to an inactive object wakes when the object is activated.
+        /// </summary>
+        internal void WakeUp()
+        {
+            foreach (var b in Collect<MonoBehaviour>(false).Where(b => !b.awake).ToList())
             {
+                b.awake = true;
                 Engine.Call(b, "Awake");
             }
-            return c;
         }
 
         public T GetComponent<T>() => Engine.Locked(() => components.OfType<T>().FirstOrDefault());
@@ -198,12 +212,13 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool started;
+        internal bool awake;
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
         public void StopAllCoroutines() => Engine.StopCoroutines(this);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddRepeat(this, methodName, time, repeatRate);
         public void CancelInvoke(string methodName) => Engine.CancelRepeats(this, methodName);
         public void CancelInvoke() => Engine.CancelRepeats(this, null);
-        internal void ResetStarted() => started = false;
+        internal void ResetLifecycle() => started = awake = false;
     }
 
     public class Transform : Component

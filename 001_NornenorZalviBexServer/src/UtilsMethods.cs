@@ -9,7 +9,7 @@ namespace Nornenor.ZalviBex.Server
         /// and a missing part counts as 0. "1.10" vs "1.9" gives true; "2.0" vs "2" gives false.
         /// Quotes are stripped first, and a non-numeric part makes int.Parse throw.
         /// </summary>
-        public static bool IsVersionOlder(string version1, string version2)
+        public static bool IsVersionOlder(this string version1, string version2)
         {
             bool isOlderVersion = false;
 
@@ -41,7 +41,7 @@ namespace Nornenor.ZalviBex.Server
         /// Only the part before the first dot is checked. "1.2.0" passes, while "v1.2" fails
         /// without throwing because TryParse rejects it.
         /// </summary>
-        public static bool IsMajorVersionOne(string version)
+        public static bool IsMajorVersionOne(this string version)
         {
             version = version.Replace("\"", "");
 
@@ -53,7 +53,7 @@ namespace Nornenor.ZalviBex.Server
         /// <summary>
         /// A license type not listed here gives an empty string.
         /// </summary>
-        public static string GetLicenseName(LicenseType licenseType)
+        public static string GetLicenseName(this LicenseType licenseType)
         {
             string licenseName = "";
             switch (licenseType)

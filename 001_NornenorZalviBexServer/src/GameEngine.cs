@@ -1,0 +1,10 @@
+namespace Nornenor.ZalviBex.Server
+{
+    public enum GameEngine
+    {
+        UNKNOWN,
+        UNITY,
+        UNREAL,
+        ALL
+    }
+}

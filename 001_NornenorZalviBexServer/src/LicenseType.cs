@@ -1,0 +1,11 @@
+namespace Nornenor.ZalviBex.Server
+{
+    public enum LicenseType
+    {
+        NONE,
+        FREEMIUM,
+        PREMIUM,
+        ENTERPRISE,
+        TRIAL
+    }
+}

@@ -673,7 +673,7 @@ public class BatchModeController : MonoBehaviour
                 // Keeps the part after the last '/', then takes as many characters as the shorter
                 // Linux name, so extractedPart must be at least 23 characters long or Substring
                 // throws.
-                string[] parts = targetProcessName.Split('/', StringSplitOptions.None);
+                string[] parts = targetProcessName.Split(new[] { '/' }, StringSplitOptions.None);
                 string extractedPart = parts[parts.Length - 1];
                 int startIndex = 0;
                 int endIndex = linuxProcessName.Length - 0;

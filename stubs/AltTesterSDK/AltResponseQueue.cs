@@ -1,7 +1,7 @@
 // Stand-in for the engine scripts' driver SDK's response queue: hands actions from any thread to the thread calling Cycle.
 using System.Collections.Generic;
 
-namespace AltTester.AltTesterSDK.Driver.Communication
+namespace AltTester.AltTesterSDK.Driver
 {
     public delegate void SendResponse();
 

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using AltTesterDesktop.Networking;
+using BackEnd;
+using Newtonsoft.Json;
+using Nornenor.ZalviBex.Server;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+/// <summary>
+/// Runs the desktop's scripts in the engine stand-in, with the scene the host example builds, and
+/// the back-end stand-in on loopback.
+/// </summary>
+public static class Desk
+{
+    public static readonly List<string> Log = new List<string>();
+    public static readonly string DeadBackEnd = "http://localhost:" + Client.FreePort();
+    private static bool hooked;
+
+    /// <summary>
+    /// A fresh engine with the given PlayerPrefs, then the connection screen as the host builds it.
+    /// </summary>
+    public static ConnectionController Scene(string backEnd, params (string key, string value)[] prefs)
+    {
+        Reset(backEnd);
+        foreach (var (key, value) in prefs)
+        {
+            PlayerPrefs.SetString(key, value);
+        }
+        ConnectionController connection = Scenes.BuildMainScene();
+        Engine.RunFrames(3);
+        return connection;
+    }
+
+    public static void Reset(string backEnd)
+    {
+        if (!hooked)
+        {
+            hooked = true;
+            SceneManager.sceneLoaded += Scenes.Build;
+            Application.logMessageReceived += (text, trace, type) =>
+            {
+                lock (Log)
+                {
+                    Log.Add(text);
+                }
+            };
+        }
+        Engine.Reset();
+        lock (Log)
+        {
+            Log.Clear();
+        }
+        AppHolderController.Instance = null;
+        UiEvents.Instance.OnTrackingStatusChanged(false);
+        NetworkController.BaseAddress = backEnd;
+    }
+
+    /// <summary>
+    /// What the licence client stores and raises after an activation.
+    /// </summary>
+    public static void License(LicenseType licenseType, int apps = 2)
+    {
+        PlayerPrefs.SetString("LicenseCapabilities", JsonConvert.SerializeObject(new LicenseCapabilities(licenseType, GameEngine.ALL, apps, 2, 1, new string[] { })));
+        UiEvents.Instance.OnSubscriptionStatusChanged(licenseType);
+        UiEvents.Instance.OnLicenseAdded(true);
+    }
+
+    public static void Until(Func<bool> condition, double seconds = 10)
+    {
+        Assert.True(Engine.RunUntil(condition, seconds), "condition not met in time");
+    }
+
+    public static bool Logged(string text)
+    {
+        lock (Log)
+        {
+            return Log.Exists(line => line.Contains(text));
+        }
+    }
+
+    public static T Find<T>(string path) => GameObject.Find(path).GetComponent<T>();
+
+    public static string Text(string path) => Find<TMP_Text>(path).text;
+
+    /// <summary>
+    /// The back end on a free loopback port, serving a copy of its data files.
+    /// </summary>
+    public static BackEndServer BackEnd(out string data)
+    {
+        data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        string source = Path.Combine(Root, "stubs", "BackEnd", "data");
+        foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(data, file.Substring(source.Length + 1));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target);
+        }
+        var server = new BackEndServer(Client.FreePort(), data);
+        server.Start();
+        return server;
+    }
+
+    public static string Root
+    {
+        get
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs")))
+            {
+                dir = Path.GetDirectoryName(dir);
+            }
+            return dir;
+        }
+    }
+
+    /// <summary>
+    /// Runs the host example as a user does, with the back end address as its setting.
+    /// </summary>
+    public static (int exitCode, string output) Host(string backEnd, string arguments)
+    {
+        var start = new ProcessStartInfo("mono", "\"" + typeof(Scenes).Assembly.Location + "\" " + arguments)
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        };
+        start.EnvironmentVariables["DESKTOP_BACKEND_URL"] = backEnd;
+        using (var process = Process.Start(start))
+        {
+            var error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            Assert.True(process.WaitForExit(60000), "host did not exit");
+            return (process.ExitCode, output + error.Result);
+        }
+    }
+}

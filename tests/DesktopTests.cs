@@ -1,0 +1,111 @@
+using System.Linq;
+using System.Net.Sockets;
+using AltTesterDesktop.Operations.Runtime;
+using Nornenor.ZalviBex.Server;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// The connection screen and the desktop's small widgets, run as the host example joins them.
+/// </summary>
+public class DesktopTests
+{
+    private const string Holder = "Container/ServerInputFieldsHolder/";
+    private const string StatusValue = Holder + "Status/StatusValue";
+
+    [Fact]
+    public void WindowStartShowsTheConnectionScreenAndBatchmodeVersionExitsWithOne()
+    {
+        var backEnd = Desk.BackEnd(out string data);
+        System.IO.File.WriteAllText(System.IO.Path.Combine(data, "min-desktop-version.txt"), "0.0.0");
+        Desk.Reset(backEnd.BaseAddress);
+        new GameObject("BatchModeController").AddComponent<BatchModeController>();
+        Desk.Until(() => SceneManager.GetActiveScene().name == "NewMainScene" && Object.FindObjectOfType<ConnectionController>() != null);
+        Engine.RunFrames(3);
+        Assert.Null(GameObject.Find("BatchModeController"));
+        Assert.StartsWith("Your app instrumented", Desk.Text(Holder + "TabMessage"));
+        Assert.StartsWith("Start your app instrumented", Desk.Text("Container/DesktopInputFieldsHolder/TabMessage"));
+        Assert.Equal("not running", Desk.Find<TMP_InputField>(StatusValue).text);
+
+        var (exitCode, output) = Desk.Host(backEnd.BaseAddress, "-batchmode -version");
+        backEnd.Stop();
+        Assert.Equal(1, exitCode);
+        Assert.Contains("Desktop version: 2.3.0", output);
+    }
+
+    [Fact]
+    public void LocalTabRunsTheServerBehindTermsAndLicenceAndFollowsThePortField()
+    {
+        int port = Client.FreePort(), newPort = Client.FreePort();
+        ConnectionController connection = Desk.Scene(Desk.DeadBackEnd, ("localPort", port.ToString()));
+        var status = Desk.Find<TMP_InputField>(StatusValue);
+        TermsAndConditionsController.SaveTACParamsToRegistry();
+        Engine.RunFrames(3);
+        Assert.False(ConnectionController.AltServerIsOn);
+        Desk.License(LicenseType.PREMIUM);
+        Desk.Until(() => status.text == "running");
+        Assert.Contains("127.0.0.1:" + port, Desk.Text(Holder + "TabMessage"));
+
+        var app = new Client($"ws://127.0.0.1:{port}/altws/app?appName=Racer&platform=Linux&appId=r1");
+        var apps = connection.GetComponent<ConnectedAppsController>();
+        Desk.Until(() => apps.AppItems.Count == 1 && apps.AppItems[0].Name == "Racer");
+
+        var portField = Desk.Find<TMP_InputField>("Port/Port");
+        portField.text = newPort.ToString();
+        portField.onEndEdit.Invoke(portField.text);
+        Desk.Until(() => ConnectionController.AltServerIsOn && Desk.Text(Holder + "TabMessage").Contains(":" + newPort));
+        Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
+        new TcpClient("127.0.0.1", newPort).Close();
+
+        portField.text = "70000";
+        portField.onEndEdit.Invoke(portField.text);
+        Desk.Until(() => Desk.Text(Holder + "ErrorMessage").Contains("Port must be a number between 1 and 65535"));
+        Assert.Equal("not running", status.text);
+
+        portField.text = newPort.ToString();
+        Desk.Find<Button>(Holder + "Status/ServerOff").onClick.Invoke();
+        Desk.Until(() => status.text == "running");
+        Desk.Find<Button>(Holder + "Status/ServerOn").onClick.Invoke();
+        Desk.Until(() => status.text == "not running");
+        app.Ws.Close();
+    }
+
+    [Fact]
+    public void RemoteTabListsTheAppsOfAnotherServerAndFollowsHostPortAndSecureMode()
+    {
+        int port = Client.FreePort();
+        var server = new AltServer("127.0.0.1", port, licenseType: LicenseType.PREMIUM, gameEngine: GameEngine.ALL, maxNoOfConnections: 5);
+        server.Start();
+        var app = new Client($"ws://127.0.0.1:{port}/altws/app?appName=Remote&appId=m1");
+        ConnectionController connection = Desk.Scene(Desk.DeadBackEnd, ("isLocalActive", "False"), ("remotePort", "1"));
+        var apps = connection.GetComponent<ConnectedAppsController>();
+        var loading = Desk.Find<TMP_Text>("Loading");
+        Desk.Until(() => loading.text == ConnectedAppsController.NO_CONNECTION);
+
+        var hostField = Desk.Find<TMP_InputField>("IP/IP");
+        var portField = Desk.Find<TMP_InputField>("Port/Port");
+        hostField.text = "127.0.0.1";
+        portField.text = port.ToString();
+        portField.onEndEdit.Invoke(portField.text);
+        Desk.Until(() => apps.AppItems.Count == 1 && apps.AppItems[0].Name == "Remote");
+
+        Assert.False(GameObject.Find(Holder + "SecureMode/SecureModeOn") != null);
+        Desk.Find<Button>(Holder + "SecureMode/SecureModeOff").onClick.Invoke();
+        Desk.Until(() => GameObject.Find(Holder + "SecureMode/SecureModeOn") != null && apps.AppItems.Count == 0);
+        Assert.Null(GameObject.Find(Holder + "SecureMode/SecureModeOff"));
+        Desk.Find<Button>(Holder + "SecureMode/SecureModeOn").onClick.Invoke();
+        Desk.Until(() => apps.AppItems.Count == 1);
+
+        apps.AppItems[0].ConnectionButton.onClick.Invoke();
+        Desk.Until(() => GameObject.Find("Container") == null);
+        Assert.Equal("127.0.0.1", PlayerPrefs.GetString("remoteHost"));
+        Assert.Equal(port.ToString(), PlayerPrefs.GetString("remotePort"));
+        Assert.Equal(0, PlayerPrefs.GetInt("remoteSecureMode", -1));
+        Engine.Reset();
+        server.Stop();
+    }
+}

@@ -60,6 +60,14 @@ public class Client
         Assert.True(condition(), "condition not met in time");
     }
 
+    public bool Has(Func<string, bool> match)
+    {
+        lock (Texts)
+        {
+            return Texts.Any(match);
+        }
+    }
+
     public List<JObject> Received(string commandName)
     {
         lock (Texts)

@@ -200,4 +200,111 @@ public class ServerTests : IDisposable
             openFlag.SetValue(null, false);
         }
     }
+
+    [Fact]
+    public void CommandsAnswersAndNotificationsAreRelayed()
+    {
+        StartServer();
+        Client app = App("appName=G&appId=a1");
+        Client desktop = Connect("/altws/connected-app");
+        Client driver = Connect("/altws?appName=G&driverType=SDK");
+        Client other = Connect("/altws?appName=G&driverType=Desktop");
+        other.WaitFor("driverRegistered");
+        driver.Send(new { messageId = "m1", commandName = "getServerVersion" });
+        JObject command = app.WaitFor("getServerVersion");
+        Assert.False(string.IsNullOrEmpty((string)command["driverId"]));
+        app.Send(new { messageId = "m1", driverId = (string)command["driverId"], commandName = "getServerVersion", isNotification = false, data = "2.2.0" });
+        app.Send(new { messageId = (string)null, driverId = (string)null, commandName = "applicationPausedNotification", isNotification = true, data = true });
+        driver.WaitFor("applicationPausedNotification");
+        other.WaitFor("applicationPausedNotification");
+        Assert.Equal("2.2.0", (string)driver.WaitFor("getServerVersion")["data"]);
+        Assert.Empty(other.Received("getServerVersion"));
+        Client.Until(() => desktop.Has(t => t.Contains("\"IsInBackground\":true")));
+    }
+
+    [Fact]
+    public void FindCommandsAreRewrittenOrAnsweredWithInvalidPath()
+    {
+        StartServer();
+        Client app = App("appName=G&appId=a1");
+        Client driver = Connect("/altws?appName=G&driverType=SDK");
+        driver.WaitFor("driverRegistered");
+        driver.Send(new { messageId = "m1", commandName = "getServerVersion" });
+        app.Send(new { messageId = "m1", driverId = (string)app.WaitFor("getServerVersion")["driverId"], commandName = "getServerVersion", isNotification = false, data = "\"2.2.0\"" });
+        driver.WaitFor("getServerVersion");
+
+        driver.Send(new { messageId = "m2", commandName = "findObject", path = "//Canvas/Button[@tag=UI]", cameraPath = "//" });
+        JObject find = app.WaitFor("gameFindObject");
+        Assert.Null(find["path"]);
+        Assert.Equal(2, find["objectConditions"].Count());
+        Assert.Equal("Descendant", (string)find["cameraConditions"][0]["Bound"]);
+
+        driver.Send(new { messageId = "m3", commandName = "findObjects", path = "//Button[", cameraPath = "" });
+        driver.Send(new { messageId = "m4", commandName = "getCurrentScene" });
+        app.WaitFor("getCurrentScene");
+        JObject error = driver.WaitFor("findObjects");
+        Assert.Equal("invalidPath", (string)error["error"]["type"]);
+        Assert.Empty(app.Received("gameFindObjects"));
+    }
+
+    [Fact]
+    public void ClosingNotifiesFreesAndUnregisters()
+    {
+        AltServer server = StartServer();
+        var tracked = new List<Dictionary<string, int>>();
+        server.CommandTrackingHandler += commands => { lock (tracked) tracked.Add(new Dictionary<string, int>(commands)); };
+        Client app = App("appName=G&appId=a1");
+        Client driver = Connect("/altws?appName=G&driverType=SDK");
+        driver.WaitFor("driverRegistered");
+        driver.Send(new { messageId = "m1", commandName = "tap" });
+        app.WaitFor("tap");
+        driver.Ws.Close();
+        Assert.Equal((string)app.WaitFor("DriverConnectedNotification")["driverId"], (string)app.WaitFor("DriverDisconnectedNotification")["driverId"]);
+        Client.Until(() => tracked.Any(c => c.ContainsKey("tap_SDK")) && server.DriverConnectedCount == 0);
+
+        Client next = Connect("/altws?appName=G&driverType=SDK");
+        next.WaitFor("driverRegistered");
+        app.Ws.Close();
+        Client.Until(() => server.AppHandlersCount == 0);
+        next.Send(new { messageId = "m2", commandName = "tap" });
+        next.WaitClosed(CloseStatusCodes.AppConnectionClosed, "The app closed the connection");
+    }
+
+    [Fact]
+    public void LiveUpdateRelaysFramesAndLimitsNonPremium()
+    {
+        AltServer server = StartServer(LicenseType.FREEMIUM);
+        Client app = Connect("/altws/live-update/app?appName=G&appId=a1");
+        Client.Until(() => server.WebSockerHandlerLocal.GetLiveUpdateAppWebSocketHandlersAppIds().Contains("Olda1"));
+        Client driver = Connect("/altws/live-update?appName=G&driverType=Desktop");
+        driver.WaitFor("driverRegistered");
+        app.Ws.Send(new byte[] { 1, 2, 3 });
+        Client.Until(() => driver.Binaries.Count == 1);
+        Assert.Equal(new byte[] { 1, 2, 3 }, driver.Binaries[0]);
+        driver.Ws.Send("Start");
+        Client.Until(() => app.Has(t => t == "Start"));
+
+        Connect("/altws/live-update/app?appName=G&appId=a2").WaitClosed(CloseStatusCodes.MultipleApps, "Multiple apps detected.");
+        Connect("/altws/live-update?appName=G&driverType=Desktop").WaitClosed(CloseStatusCodes.MultipleDrivers, "Multiple drivers detected.");
+    }
+
+    [Fact]
+    public void DesktopGetsAndIsPushedTheAppList()
+    {
+        StartServer();
+        Client app = App("appName=G&appId=a1");
+        Client desktop = Connect("/altws/connected-app");
+        desktop.WaitFor("driverRegistered");
+        app.WaitFor("activateNotification");
+        desktop.Ws.Send("list");
+        Func<int, bool> listed = count => desktop.Has(t => t.StartsWith("[") && JArray.Parse(t).Count == count);
+        Client.Until(() => listed(1));
+        Client second = App("appName=H&appId=a2");
+        Client.Until(() => listed(2));
+        Connect("/altws/live-update/app?appName=L&appId=a3");
+        Client.Until(() => desktop.Has(t => t.Contains("\"AppId\":\"Olda3\"") && t.Contains("\"OlderVersion\":true")));
+        lock (desktop.Texts) desktop.Texts.Clear();
+        second.Ws.Close();
+        Client.Until(() => desktop.Has(t => t.StartsWith("[") && !t.Contains("a2\"")));
+    }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using AltTesterDesktop.Networking;
 using BackEnd;
 using Newtonsoft.Json;
@@ -51,6 +52,9 @@ public static class Desk
             };
         }
         Engine.Reset();
+        // The test thread runs the frame loop, so it plays the engine's main thread, whose context
+        // brings async continuations back to the loop.
+        SynchronizationContext.SetSynchronizationContext(new GameObject("MainThread").AddComponent<MainThread>().Context);
         lock (Log)
         {
             Log.Clear();
@@ -72,7 +76,13 @@ public static class Desk
 
     public static void Until(Func<bool> condition, double seconds = 10)
     {
-        Assert.True(Engine.RunUntil(condition, seconds), "condition not met in time");
+        if (!Engine.RunUntil(condition, seconds))
+        {
+            lock (Log)
+            {
+                Assert.True(false, "condition not met in time; last log lines:\n" + string.Join("\n", Log.GetRange(Math.Max(0, Log.Count - 15), Math.Min(15, Log.Count))));
+            }
+        }
     }
 
     public static bool Logged(string text)
@@ -123,7 +133,7 @@ public static class Desk
     /// </summary>
     public static (int exitCode, string output) Host(string backEnd, string arguments)
     {
-        var start = new ProcessStartInfo("mono", "\"" + typeof(Scenes).Assembly.Location + "\" " + arguments)
+        var start = new ProcessStartInfo("mono", "\"" + new Uri(typeof(Scenes).Assembly.CodeBase).LocalPath + "\" " + arguments)
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
@@ -137,5 +147,15 @@ public static class Desk
             Assert.True(process.WaitForExit(60000), "host did not exit");
             return (process.ExitCode, output + error.Result);
         }
+    }
+}
+
+public class MainThread : MonoBehaviour
+{
+    public SynchronizationContext Context;
+
+    protected void Awake()
+    {
+        Context = SynchronizationContext.Current;
     }
 }

@@ -66,8 +66,8 @@ namespace Nornenor.ZalviBex.Server
 
                 if (this.DriverDetails.AppIdToWhichIsConnected == null)
                 {
-                    Close(CloseStatusCodes.NoAppConnected, "No app connected that has the given tags.");
                     isOpenUsed = false;
+                    Close(CloseStatusCodes.NoAppConnected, "No app connected that has the given tags.");
                     return;
                 }
 
@@ -75,8 +75,8 @@ namespace Nornenor.ZalviBex.Server
                 {
                     AltServer.Logger("Too many drivers connected.");
                     this.Server.InvokeDriverConnectionLimitExceeded();
-                    Close(CloseStatusCodes.MaxNoOfConnectionsDriversExceeded, string.Format("Limit exceeded, your license supports max. {0} drivers at a time. Get more: https://testing-tools.example/tools/#pricing", this.Server.MaxNoOfConnectionsDrivers));
                     isOpenUsed = false;
+                    Close(CloseStatusCodes.MaxNoOfConnectionsDriversExceeded, string.Format("Limit exceeded, your license supports max. {0} drivers at a time. Get more: https://testing-tools.example/tools/#pricing", this.Server.MaxNoOfConnectionsDrivers));
                     return;
                 }
 
@@ -86,16 +86,16 @@ namespace Nornenor.ZalviBex.Server
                 {
                     AltServer.Logger("Too many MCP drivers connected.");
                     this.Server.InvokeMCPDriverConnectionLimitExceeded();
-                    Close(CloseStatusCodes.MaxNoOfMCPDriversExceeded, string.Format("Limit exceeded, your license supports max. {0} MCP drivers at a time. Get more: https://testing-tools.example/tools/#pricing", this.Server.MaxNoOfMCPDrivers));
                     isOpenUsed = false;
+                    Close(CloseStatusCodes.MaxNoOfMCPDriversExceeded, string.Format("Limit exceeded, your license supports max. {0} MCP drivers at a time. Get more: https://testing-tools.example/tools/#pricing", this.Server.MaxNoOfMCPDrivers));
                     return;
                 }
 
                 // A failed registration reuses the NoAppConnected code.
                 if (!this.Server.OnConnect(this))
                 {
-                    Close(CloseStatusCodes.NoAppConnected, "No " + this.DriverDetails.ToStringSeparateWithApostrophe() + " app connected.");
                     isOpenUsed = false;
+                    Close(CloseStatusCodes.NoAppConnected, "No " + this.DriverDetails.ToStringSeparateWithApostrophe() + " app connected.");
                     return;
                 }
 

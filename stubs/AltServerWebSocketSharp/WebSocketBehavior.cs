@@ -4,7 +4,7 @@ using AltServerWebSocketSharp.Net.WebSockets;
 
 namespace AltServerWebSocketSharp.Server
 {
-    public abstract class WebSocketBehavior
+    public class WebSocketBehavior
     {
         internal Relay Relay;
 

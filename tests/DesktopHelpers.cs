@@ -74,13 +74,13 @@ public static class Desk
         UiEvents.Instance.OnLicenseAdded(true);
     }
 
-    public static void Until(Func<bool> condition, double seconds = 10)
+    public static void Until(Func<bool> condition, double seconds = 10, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
     {
         if (!Engine.RunUntil(condition, seconds))
         {
             lock (Log)
             {
-                Assert.True(false, "condition not met in time; last log lines:\n" + string.Join("\n", Log.GetRange(Math.Max(0, Log.Count - 15), Math.Min(15, Log.Count))));
+                Assert.True(false, "condition at line " + line + " not met in time; last log lines:\n" + string.Join("\n", Log.GetRange(Math.Max(0, Log.Count - 15), Math.Min(15, Log.Count))));
             }
         }
     }

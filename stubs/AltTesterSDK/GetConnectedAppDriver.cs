@@ -26,13 +26,35 @@ namespace AltTester.AltTesterSDK.Driver.Communication
 
         public bool IsAlive => socket?.ReadyState == WS.WebSocketState.Open;
 
-        /// <summary>Opens the connection and blocks until the server's registration notice, a close or the timeout (seconds).</summary>
+        /// <summary>
+        /// Opens the connection and blocks until the server's registration notice, a close or the
+        /// timeout (seconds). A server that can't be reached is tried again until the timeout.
+        /// </summary>
         public void Connect(string host, int port, int connectTimeout, string appName, string platform, string platformVersion,
             string deviceInstanceId, string appId, string driverType, bool secure)
         {
             string url = string.Format("{0}://{1}:{2}{3}?appName={4}&platform={5}&platformVersion={6}&deviceInstanceId={7}&appId={8}&driverType={9}",
                 secure ? "wss" : "ws", host, port, path, Escape(appName), Escape(platform), Escape(platformVersion),
                 Escape(deviceInstanceId), Escape(appId), Escape(driverType));
+            DateTime deadline = DateTime.UtcNow.AddSeconds(Math.Max(connectTimeout, 0));
+            DriverLogManager.Log("Connecting to " + url);
+            while (!TryConnect(url, deadline, secure))
+            {
+                if (DateTime.UtcNow >= deadline)
+                {
+                    throw new ConnectionException(string.Format("Could not connect to {0}:{1}.", host, port));
+                }
+                Thread.Sleep(500);
+            }
+            DriverLogManager.Log("Registered with the server at " + host + ":" + port);
+        }
+
+        /// <summary>
+        /// False when the socket never opened; throws when the server closed it or did not register
+        /// it before the deadline.
+        /// </summary>
+        private bool TryConnect(string url, DateTime deadline, bool secure)
+        {
             var ws = new WS.WebSocket(url);
             if (secure)
             {
@@ -78,18 +100,18 @@ namespace AltTester.AltTesterSDK.Driver.Communication
                 }
                 else
                 {
-                    closeReason = opened ? e.Reason : string.Format("Could not connect to {0}:{1}. {2}", host, port, e.Reason).Trim();
+                    closeReason = e.Reason;
                     Interlocked.CompareExchange(ref state, 2, 0);
                     done.Set();
                 }
             };
             socket = ws;
-            DriverLogManager.Log("Connecting to " + url);
             bool signalled;
             try
             {
                 ws.ConnectAsync();
-                signalled = done.WaitOne(TimeSpan.FromSeconds(Math.Max(connectTimeout, 0)));
+                TimeSpan left = deadline - DateTime.UtcNow;
+                signalled = done.WaitOne(left > TimeSpan.Zero ? left : TimeSpan.Zero);
             }
             catch (ThreadAbortException)
             {
@@ -98,13 +120,17 @@ namespace AltTester.AltTesterSDK.Driver.Communication
             }
             if (!signalled && GiveUp(ws, ref state))
             {
-                throw new ConnectionTimeoutException(string.Format("Could not register with the server at {0}:{1} within {2} seconds.", host, port, connectTimeout));
+                throw new ConnectionTimeoutException("Could not register with the server at " + url + " in time.");
             }
             if (Volatile.Read(ref state) != 1)
             {
+                if (!opened)
+                {
+                    return false;
+                }
                 throw new ConnectionException(closeReason);
             }
-            DriverLogManager.Log("Registered with the server at " + host + ":" + port);
+            return true;
         }
 
         /// <summary>Asks the server for the list of connected apps; the answer arrives through OnMessageData.</summary>

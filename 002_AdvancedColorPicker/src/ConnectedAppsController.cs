@@ -276,8 +276,11 @@ public class ConnectedAppsController : MonoBehaviour
         if (getConnectedAppDriver != null && getConnectedAppDriver.IsAlive)
         {
             Debug.Log("Closing previous Driver Connected");
-            // Close runs on its own thread so a slow socket shutdown does not block the caller.
-            new Thread(new ThreadStart(() => getConnectedAppDriver.Close())).Start();
+            // Close runs on its own thread so a slow socket shutdown does not block the caller. A
+            // new driver takes its place at once, so the next request can't reuse the closing one.
+            var closingDriver = getConnectedAppDriver;
+            new Thread(new ThreadStart(() => closingDriver.Close())).Start();
+            InitConnectedAppDriver();
         }
         altResponseQueue.ScheduleResponse(new SendResponse(() =>
         {

@@ -108,4 +108,116 @@ public class DesktopTests
         Engine.Reset();
         server.Stop();
     }
+
+    [Fact]
+    public void InspectAppConnectsToTheSelectedAppReportsAGoneAppAndAborts()
+    {
+        var backEnd = Desk.BackEnd(out string data);
+        int port = Client.FreePort();
+        ConnectionController connection = Desk.Scene(backEnd.BaseAddress, ("localPort", port.ToString()), ("TermsAndConditionsAcceptedVersion", "2"));
+        UiEvents.Instance.OnTrackingStatusChanged(true);
+        Desk.License(LicenseType.PREMIUM);
+        Desk.Until(() => ConnectionController.AltServerIsOn);
+        var app = new Client($"ws://127.0.0.1:{port}/altws/app?appName=Racer&appId=r1");
+        var apps = connection.GetComponent<ConnectedAppsController>();
+        Desk.Until(() => apps.AppItems.Count == 1);
+        AppHolderController item = apps.AppItems[0];
+
+        item.ConnectionButton.onClick.Invoke();
+        Desk.Until(() => GameObject.Find("Container") == null);
+        app.WaitFor("DriverConnectedNotification");
+        string trackingLog = System.IO.Path.Combine(data, "tracking.log");
+        Desk.Until(() => System.IO.File.Exists(trackingLog) && System.IO.File.ReadAllText(trackingLog).Contains("app_connected"));
+
+        AltTesterDesktopController.Instance.AltDriverController.Stop(ConnectionLostReason.UserDisconnect);
+        Desk.Until(() => GameObject.Find("Container") != null);
+        // The app leaves; its item is pressed before the list is rebuilt on the next frame.
+        app.Ws.Close();
+        Client.Until(() => ConnectionController.Server.AppHandlersCount == 0);
+        item.ConnectionButton.onClick.Invoke();
+        Desk.Until(() => Desk.Text(Holder + "ErrorMessage") == "App is no longer available, please connect to another app");
+
+        app = new Client($"ws://127.0.0.1:{port}/altws/app?appName=Racer&appId=r2");
+        Desk.Until(() => apps.AppItems.Count == 1);
+        item = apps.AppItems[0];
+        Desk.Find<Button>(Holder + "Status/ServerOn").onClick.Invoke();
+        item.ConnectionButton.onClick.Invoke();
+        Engine.RunFrames(5);
+        item.ConnectionButton.onClick.Invoke();
+        Desk.Until(() => Desk.Text(Holder + "ErrorMessage") == "Aborted");
+        Engine.Reset();
+        backEnd.Stop();
+    }
+
+    private class FakeListServer : WebSocketSharp.Server.WebSocketBehavior
+    {
+        public static string Reply = "[]";
+
+        protected override void OnOpen() => Send("{\"commandName\":\"driverRegistered\",\"isNotification\":true}");
+
+        protected override void OnMessage(WebSocketSharp.MessageEventArgs e) => Send(Reply);
+    }
+
+    [Fact]
+    public void AppListPutsTheLastSelectedAppFirstDisablesOlderVersionsOnlyInPairsAndReportsBadData()
+    {
+        int port = Client.FreePort();
+        var fake = new WebSocketSharp.Server.WebSocketServer(System.Net.IPAddress.Loopback, port, false);
+        fake.AddWebSocketService<FakeListServer>("/altws/connected-app");
+        FakeListServer.Reply = "[{\"Name\":\"Old1\",\"AppId\":\"Oldo1\",\"OlderVersion\":true},{\"Name\":\"New\",\"AppId\":\"n1\"}]";
+        fake.Start();
+        ConnectionController connection = Desk.Scene(Desk.DeadBackEnd, ("isLocalActive", "False"), ("remoteHost", "127.0.0.1"), ("remotePort", port.ToString()));
+        var apps = connection.GetComponent<ConnectedAppsController>();
+        Desk.Until(() => apps.AppItems.Count == 2);
+        Assert.All(apps.AppItems, item => Assert.True(item.ConnectionButton.interactable));
+
+        AppHolderController.Instance = apps.AppItems.Single(item => item.AppId == "n1");
+        FakeListServer.Reply = FakeListServer.Reply.Replace("]", ",{\"Name\":\"Old2\",\"AppId\":\"Oldo2\",\"OlderVersion\":true}]");
+        apps.GetAppConnectedToTheServer("127.0.0.1", port);
+        Desk.Until(() => apps.AppItems.Count == 3);
+        Assert.Equal(new[] { "n1", "Oldo1", "Oldo2" }, apps.AppItems.Select(item => item.AppId));
+        Assert.Equal(new[] { true, false, false }, apps.AppItems.Select(item => item.ConnectionButton.interactable));
+
+        FakeListServer.Reply = "{\"Name\":\"NotAList\"}";
+        apps.GetAppConnectedToTheServer("127.0.0.1", port);
+        Desk.Until(() => apps.Loading.text == ConnectedAppsController.ERROR_RECEIVING_DATA);
+        Engine.Reset();
+        fake.Stop();
+    }
+
+    [Fact]
+    public void CopiedAlertShowsBesideTheMouseAndHidesAfterTheDisplayTime()
+    {
+        Desk.Scene(Desk.DeadBackEnd);
+        Object.FindObjectOfType<AlertMessageController>().ShowTextCopiedAlert();
+        var container = GameObject.Find("AlertContainer").GetComponent<RectTransform>();
+        Assert.Equal("Copied!", Desk.Text("AlertContainer/AlertText"));
+        Assert.Equal(new Vector2(70, 20), container.sizeDelta);
+        Assert.Equal(57.6f, container.localPosition.x, 3);
+        Assert.Equal(21.6f, container.localPosition.y, 3);
+        Engine.RunUntil(() => false, 0.8);
+        Assert.NotNull(GameObject.Find("AlertPanel"));
+        Desk.Until(() => GameObject.Find("AlertPanel") == null, 1);
+    }
+
+    [Fact]
+    public void BlurTextBlursInputFieldsOnTheCommunityLicenceAndFollowsChanges()
+    {
+        Desk.Scene(Desk.DeadBackEnd, ("LicenseCapabilities", "{\"LicenseType\":\"FREEMIUM\"}"));
+        var portField = Desk.Find<TMP_InputField>("Port/Port");
+        Assert.Equal("Font_Blur", portField.fontAsset.name);
+        UiEvents.Instance.OnSubscriptionStatusChanged(LicenseType.PREMIUM);
+        Assert.Same(TMP_Settings.defaultFontAsset, portField.fontAsset);
+    }
+
+    [Fact]
+    public void LockedFeatureClickShowsTheProBannerThenTurnsItToTheWarningColour()
+    {
+        ConnectionController connection = Desk.Scene(Desk.DeadBackEnd);
+        var theme = AltTesterDesktopController.Instance.ThemeData;
+        Object.FindObjectOfType<LockedFeatureController>().OnPointerClick(new PointerEventData(EventSystem.current));
+        Assert.True(connection.ProBanner.activeSelf);
+        Assert.Equal(theme.DisableBackgroundColorLight, connection.ProBanner.GetComponent<Image>().color);
+        Desk.Until(() => connection.ProBanner.GetComponent<Image>().color == theme.WarningColor, 1);
+    }
 }

@@ -21,6 +21,7 @@ public class AppHolderController : MonoBehaviour
     public string Name { get; private set; }
     public GameEngine GameEngine { get; set; }
     private ConnectedAppTags tags;
+    private TMP_Text connectionButtonText;
 
     public void Init(ConnectedAppTags tags, UnityAction onConnect, bool interactable, LicenseType licenseType)
     {
@@ -28,6 +29,7 @@ public class AppHolderController : MonoBehaviour
         AppId = tags.AppId;
         Name = tags.Name;
         GameEngine = Enum.TryParse(tags.GameEngine, true, out GameEngine gameEngine) ? gameEngine : GameEngine.UNKNOWN;
+        connectionButtonText = ConnectionButton.GetComponentInChildren<TMP_Text>();
         NameText.text = string.Format("{0} ({1}, {2})", tags.Name, tags.Platform, tags.AppId);
         ConnectionButton.onClick.AddListener(() =>
         {
@@ -45,7 +47,7 @@ public class AppHolderController : MonoBehaviour
 
     public void SetTextForConnectionButton(string text)
     {
-        ConnectionButton.GetComponentInChildren<TMP_Text>().text = text;
+        connectionButtonText.text = text;
     }
 
     public void UpdateStatusText()

@@ -842,9 +842,9 @@ public class ConnectionController : MonoBehaviour
             }
             catch (Exception e) when (e is SocketException || e is ConnectionException)
             {
-                // The exact SDK message "No app connected that has the given tags" is turned into
-                // a friendlier prompt to pick another app.
-                errorMessage = e.Message.Equals("No app connected that has the given tags") ? "App is no longer available, please connect to another app" : e.Message;
+                // The server's reason "No app connected that has the given tags." is turned into a
+                // friendlier prompt to pick another app.
+                errorMessage = e.Message.TrimEnd('.').Equals("No app connected that has the given tags") ? "App is no longer available, please connect to another app" : e.Message;
                 connectionStatus = Status.Failed;
             }
             catch (System.FormatException)

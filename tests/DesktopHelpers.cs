@@ -51,6 +51,8 @@ public static class Desk
                 }
             };
         }
+        // Async work of the last test (back-end answers) lands in its own scene before the reset.
+        Engine.RunUntil(() => false, 0.3);
         Engine.Reset();
         // The test thread runs the frame loop, so it plays the engine's main thread, whose context
         // brings async continuations back to the loop.
@@ -96,6 +98,8 @@ public static class Desk
     public static T Find<T>(string path) => GameObject.Find(path).GetComponent<T>();
 
     public static string Text(string path) => Find<TMP_Text>(path).text;
+
+    public static bool Shown(string panel) => Find<CanvasGroup>(panel).alpha == 1;
 
     /// <summary>
     /// The back end on a free loopback port, serving a copy of its data files.

@@ -101,7 +101,7 @@ public class DesktopTests
         Desk.Until(() => apps.AppItems.Count == 1);
 
         apps.AppItems[0].ConnectionButton.onClick.Invoke();
-        Desk.Until(() => GameObject.Find("Container") == null);
+        Desk.Until(() => !Desk.Shown("ConnectionPanel"));
         Assert.Equal("127.0.0.1", PlayerPrefs.GetString("remoteHost"));
         Assert.Equal(port.ToString(), PlayerPrefs.GetString("remotePort"));
         Assert.Equal(0, PlayerPrefs.GetInt("remoteSecureMode", -1));
@@ -124,13 +124,13 @@ public class DesktopTests
         AppHolderController item = apps.AppItems[0];
 
         item.ConnectionButton.onClick.Invoke();
-        Desk.Until(() => GameObject.Find("Container") == null);
+        Desk.Until(() => !Desk.Shown("ConnectionPanel"));
         app.WaitFor("DriverConnectedNotification");
         string trackingLog = System.IO.Path.Combine(data, "tracking.log");
         Desk.Until(() => System.IO.File.Exists(trackingLog) && System.IO.File.ReadAllText(trackingLog).Contains("app_connected"));
 
         AltTesterDesktopController.Instance.AltDriverController.Stop(ConnectionLostReason.UserDisconnect);
-        Desk.Until(() => GameObject.Find("Container") != null);
+        Desk.Until(() => Desk.Shown("ConnectionPanel"));
         // The app leaves; its item is pressed before the list is rebuilt on the next frame.
         app.Ws.Close();
         Client.Until(() => ConnectionController.Server.AppHandlersCount == 0);
@@ -196,8 +196,8 @@ public class DesktopTests
         Assert.Equal(57.6f, container.localPosition.x, 3);
         Assert.Equal(21.6f, container.localPosition.y, 3);
         Engine.RunUntil(() => false, 0.8);
-        Assert.NotNull(GameObject.Find("AlertPanel"));
-        Desk.Until(() => GameObject.Find("AlertPanel") == null, 1);
+        Assert.True(Desk.Shown("AlertPanel"));
+        Desk.Until(() => !Desk.Shown("AlertPanel"), 1);
     }
 
     [Fact]

@@ -181,10 +181,10 @@ public class ConnectionController : MonoBehaviour
         ProBannerText = ProBanner.GetComponentInChildren<TMP_Text>();
         BannerNews = GameObject.Find("BannerNews");
         BannerNewsCloseButton = BannerNews.GetComponentInChildren<Button>().gameObject;
-        BannerNews.SetActive(false);
-        ProBanner.SetActive(false);
         bannerText = ProBanner.GetComponentInChildren<TMP_Text>();
         BannerNewsText = BannerNews.GetComponentInChildren<TMP_Text>();
+        BannerNews.SetActive(false);
+        ProBanner.SetActive(false);
 
         UiEvents.Instance.ConnectionLost += onDisconnect;
 

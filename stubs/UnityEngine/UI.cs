@@ -1,9 +1,19 @@
-// Stand-in for the Unity engine API (UnityEngine.UI, UnityEngine.EventSystems, TMPro, and the
+// Stand-in for the Unity engine API (UnityEngine.CanvasGroup, UnityEngine.UI, UnityEngine.EventSystems, TMPro, and the
 // imported-but-unused UnityEngine.Networking and Michsky.UI.ModernUIPack), written for this
 // project's scripts.
 using System;
 using UnityEngine;
 using UnityEngine.Events;
+
+namespace UnityEngine
+{
+    public class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1;
+        public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
+    }
+}
 
 namespace UnityEngine.UI
 {

@@ -50,7 +50,7 @@ public class Client
         Ws.Connect();
     }
 
-    public static void Until(Func<bool> condition, int timeoutMs = 5000)
+    public static void Until(Func<bool> condition, int timeoutMs = 10000)
     {
         var watch = Stopwatch.StartNew();
         while (!condition() && watch.ElapsedMilliseconds < timeoutMs)

@@ -41,6 +41,13 @@ public class BackEndJobTests
     {
         var backEnd = Desk.BackEnd(out string data);
         File.WriteAllText(Path.Combine(data, "min-desktop-version.txt"), "0.0.0");
+        // A batchmode run with the flag stores the acceptance; the next run needs it no more.
+        string prefsFile = Desk.PrefsFile();
+        Desk.Host(backEnd.BaseAddress, "-batchmode -port 13000 -license KEY -termsAndConditionsAccepted", prefsFile);
+        string output = Desk.Host(backEnd.BaseAddress, "-batchmode -port 13000 -license KEY", prefsFile).output;
+        Assert.DoesNotContain("-termsAndConditionsAccepted argument", output);
+        Assert.Contains("the license server refused it", output);
+
         Desk.Reset(backEnd.BaseAddress);
         PlayerPrefs.SetString("TermsAndConditionsAcceptedVersion", "1");
         Task.Run(() => TermsAndConditionsController.CheckTAC(false)).Wait();

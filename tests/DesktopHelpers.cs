@@ -53,6 +53,7 @@ public static class Desk
         }
         // Async work of the last test (back-end answers) lands in its own scene before the reset.
         Engine.RunUntil(() => false, 0.3);
+        Environment.SetEnvironmentVariable("DESKTOP_PREFS_FILE", PrefsFile());
         Engine.Reset();
         // The test thread runs the frame loop, so it plays the engine's main thread, whose context
         // brings async continuations back to the loop.
@@ -95,6 +96,12 @@ public static class Desk
         }
     }
 
+    /// <summary>A new place for the PlayerPrefs file, so that no test sees another's settings.</summary>
+    public static string PrefsFile() => Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".prefs");
+
+    /// <summary>A user's press, which a locked, disabled or hidden button does not take.</summary>
+    public static void Press(UnityEngine.UI.Button button) => button.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null));
+
     public static T Find<T>(string path) => GameObject.Find(path).GetComponent<T>();
 
     public static string Text(string path) => Find<TMP_Text>(path).text;
@@ -135,7 +142,7 @@ public static class Desk
     /// <summary>
     /// Runs the host example as a user does, with the back end address as its setting.
     /// </summary>
-    public static (int exitCode, string output) Host(string backEnd, string arguments)
+    public static (int exitCode, string output) Host(string backEnd, string arguments, string prefsFile = null)
     {
         var start = new ProcessStartInfo("mono", "\"" + new Uri(typeof(Scenes).Assembly.CodeBase).LocalPath + "\" " + arguments)
         {
@@ -144,6 +151,7 @@ public static class Desk
             RedirectStandardError = true
         };
         start.EnvironmentVariables["DESKTOP_BACKEND_URL"] = backEnd;
+        start.EnvironmentVariables["DESKTOP_PREFS_FILE"] = prefsFile ?? PrefsFile();
         using (var process = Process.Start(start))
         {
             var error = process.StandardError.ReadToEndAsync();

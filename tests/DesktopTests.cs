@@ -81,8 +81,9 @@ public class DesktopTests
         var server = new AltServer("127.0.0.1", port, licenseType: LicenseType.PREMIUM, gameEngine: GameEngine.ALL, maxNoOfConnections: 5);
         server.Start();
         var app = new Client($"ws://127.0.0.1:{port}/altws/app?appName=Remote&appId=m1");
-        ConnectionController connection = Desk.Scene(Desk.DeadBackEnd, ("isLocalActive", "False"), ("remotePort", "1"));
+        ConnectionController connection = Desk.Scene(Desk.DeadBackEnd, ("remotePort", "1"));
         var apps = connection.GetComponent<ConnectedAppsController>();
+        Desk.Press(Desk.Find<Button>("RemoteButton"));
         var loading = Desk.Find<TMP_Text>("Loading");
         Desk.Until(() => loading.text == ConnectedAppsController.NO_CONNECTION);
 
@@ -102,15 +103,21 @@ public class DesktopTests
 
         apps.AppItems[0].ConnectionButton.onClick.Invoke();
         Desk.Until(() => !Desk.Shown("ConnectionPanel"));
-        Assert.Equal("127.0.0.1", PlayerPrefs.GetString("remoteHost"));
-        Assert.Equal(port.ToString(), PlayerPrefs.GetString("remotePort"));
-        Assert.Equal(0, PlayerPrefs.GetInt("remoteSecureMode", -1));
+
+        // The next start reads the settings file again: the remote tab, with the host and port
+        // of the last connection, lists the app once more.
+        Engine.Reset();
+        apps = Scenes.BuildMainScene().GetComponent<ConnectedAppsController>();
+        Desk.Until(() => apps.AppItems.Count == 1);
+        Assert.False(ConnectionController.IsLocalActive);
+        Assert.Equal("127.0.0.1", Desk.Find<TMP_InputField>("IP/IP").text);
+        Assert.Equal(port.ToString(), Desk.Find<TMP_InputField>("Port/Port").text);
         Engine.Reset();
         server.Stop();
     }
 
     [Fact]
-    public void InspectAppConnectsToTheSelectedAppReportsAGoneAppAndAborts()
+    public void InspectAppConnectsToTheSelectedAppAndReportsAGoneApp()
     {
         var backEnd = Desk.BackEnd(out string data);
         int port = Client.FreePort();

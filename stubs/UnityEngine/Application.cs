@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
@@ -83,25 +84,58 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>
+    /// Kept in one file, read at the first use and written on each change. The setting
+    /// DESKTOP_PREFS_FILE names the file; by default it is ~/.desktop/prefs.txt.
+    /// </summary>
     public static class PlayerPrefs
     {
-        static readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        static Dictionary<string, object> values;
         public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
         public static void SetString(string key, string value) => Set(key, value);
         public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
         public static void SetInt(string key, int value) => Set(key, value);
         public static float GetFloat(string key, float defaultValue = 0) => Get(key, defaultValue);
         public static void SetFloat(string key, float value) => Set(key, value);
-        public static bool HasKey(string key) => Engine.Locked(() => values.ContainsKey(key));
-        public static void DeleteKey(string key) => Engine.Locked(() => values.Remove(key));
-        public static void DeleteAll() => Engine.Locked(() => values.Clear());
+        public static bool HasKey(string key) => Engine.Locked(() => Values.ContainsKey(key));
+        public static void DeleteKey(string key) => Change(() => Values.Remove(key));
+        public static void DeleteAll() => Change(() => Values.Clear());
+        public static void Save() => Change(() => { });
 
-        public static void Save()
+        // A fresh engine reads the file again.
+        internal static void Unload() => Engine.Locked(() => values = null);
+
+        static string FilePath => Environment.GetEnvironmentVariable("DESKTOP_PREFS_FILE")
+            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".desktop", "prefs.txt");
+
+        static Dictionary<string, object> Values => values ?? (values = Read());
+
+        static T Get<T>(string key, T fallback) => Engine.Locked(() => Values.TryGetValue(key, out var value) && value is T typed ? typed : fallback);
+        static void Set(string key, object value) => Change(() => Values[key] = value);
+
+        static void Change(Action change) => Engine.Locked(() =>
         {
-        }
+            change();
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FilePath)));
+            File.WriteAllLines(FilePath, Values.Select(pair => string.Join("\t",
+                pair.Value is int ? "i" : pair.Value is float ? "f" : "s",
+                Uri.EscapeDataString(pair.Key),
+                Uri.EscapeDataString(pair.Value is float f ? f.ToString("R", CultureInfo.InvariantCulture) : pair.Value.ToString()))));
+        });
 
-        static T Get<T>(string key, T fallback) => Engine.Locked(() => values.TryGetValue(key, out var value) && value is T typed ? typed : fallback);
-        static void Set(string key, object value) => Engine.Locked(() => values[key] = value);
+        // One line a key: its kind (s, i or f), the key and the value, each escaped.
+        static Dictionary<string, object> Read()
+        {
+            var read = new Dictionary<string, object>();
+            foreach (var line in File.Exists(FilePath) ? File.ReadAllLines(FilePath) : new string[0])
+            {
+                var parts = line.Split('\t');
+                var text = Uri.UnescapeDataString(parts[2]);
+                read[Uri.UnescapeDataString(parts[1])] = parts[0] == "i" ? int.Parse(text, CultureInfo.InvariantCulture)
+                    : parts[0] == "f" ? float.Parse(text, CultureInfo.InvariantCulture) : (object)text;
+            }
+            return read;
+        }
     }
 
     public static class SystemInfo

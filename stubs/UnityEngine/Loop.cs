@@ -138,7 +138,7 @@ namespace UnityEngine
                 clock = null;
                 frame = 0;
             }
-            PlayerPrefs.DeleteAll();
+            PlayerPrefs.Unload();
             quitting = 0;
             quit = false;
             ExitCode = 0;

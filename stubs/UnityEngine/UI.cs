@@ -4,6 +4,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
@@ -22,9 +23,18 @@ namespace UnityEngine.UI
         public bool interactable { get; set; } = true;
     }
 
-    public class Button : Selectable
+    public class Button : Selectable, IPointerClickHandler
     {
         public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
+
+        /// <summary>A press reaches onClick only while the button is shown, enabled and interactable.</summary>
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (enabled && gameObject.activeInHierarchy && interactable)
+            {
+                onClick.Invoke();
+            }
+        }
 
         public class ButtonClickedEvent : UnityEvent
         {

@@ -143,15 +143,6 @@ public class DesktopTests
         Client.Until(() => ConnectionController.Server.AppHandlersCount == 0);
         item.ConnectionButton.onClick.Invoke();
         Desk.Until(() => Desk.Text(Holder + "ErrorMessage") == "App is no longer available, please connect to another app");
-
-        app = new Client($"ws://127.0.0.1:{port}/altws/app?appName=Racer&appId=r2");
-        Desk.Until(() => apps.AppItems.Count == 1);
-        item = apps.AppItems[0];
-        Desk.Find<Button>(Holder + "Status/ServerOn").onClick.Invoke();
-        item.ConnectionButton.onClick.Invoke();
-        Engine.RunFrames(5);
-        item.ConnectionButton.onClick.Invoke();
-        Desk.Until(() => Desk.Text(Holder + "ErrorMessage") == "Aborted");
         Engine.Reset();
         backEnd.Stop();
     }
@@ -165,8 +156,11 @@ public class DesktopTests
         protected override void OnMessage(WebSocketSharp.MessageEventArgs e) => Send(Reply);
     }
 
+    /// <summary>
+    /// The list server has no driver endpoint, so an Inspect App on its apps does not complete.
+    /// </summary>
     [Fact]
-    public void AppListPutsTheLastSelectedAppFirstDisablesOlderVersionsOnlyInPairsAndReportsBadData()
+    public void AppListLocksWhileConnectingAbortsOnASecondPressPutsTheSelectedAppFirstKeepsOlderVersionsDisabledAndReportsBadData()
     {
         int port = Client.FreePort();
         var fake = new WebSocketSharp.Server.WebSocketServer(System.Net.IPAddress.Loopback, port, false);
@@ -178,11 +172,28 @@ public class DesktopTests
         Desk.Until(() => apps.AppItems.Count == 2);
         Assert.All(apps.AppItems, item => Assert.True(item.ConnectionButton.interactable));
 
-        AppHolderController.Instance = apps.AppItems.Single(item => item.AppId == "n1");
+        AppHolderController selected = apps.AppItems.Single(item => item.AppId == "n1"), other = apps.AppItems.Single(item => item.AppId == "Oldo1");
+        var selectedText = selected.ConnectionButton.GetComponentInChildren<TMP_Text>();
+        Desk.Press(selected.ConnectionButton);
+        Desk.Until(() => selectedText.text == "Connecting");
+        Assert.False(other.ConnectionButton.interactable);
+        // A user's pause, so that the connecting thread is under way when it is aborted.
+        Engine.RunUntil(() => false, 0.5);
+        Desk.Press(selected.ConnectionButton);
+        Desk.Until(() => Desk.Text(Holder + "ErrorMessage") == "Aborted" && other.ConnectionButton.interactable);
+        Assert.Equal("Connect", selectedText.text);
+
         FakeListServer.Reply = FakeListServer.Reply.Replace("]", ",{\"Name\":\"Old2\",\"AppId\":\"Oldo2\",\"OlderVersion\":true}]");
         apps.GetAppConnectedToTheServer("127.0.0.1", port);
         Desk.Until(() => apps.AppItems.Count == 3);
         Assert.Equal(new[] { "n1", "Oldo1", "Oldo2" }, apps.AppItems.Select(item => item.AppId));
+        Assert.Equal(new[] { true, false, false }, apps.AppItems.Select(item => item.ConnectionButton.interactable));
+        // After an aborted Inspect App the list is unlocked, but the older versions stay disabled.
+        Button first = apps.AppItems[0].ConnectionButton;
+        Desk.Press(first);
+        Engine.RunUntil(() => false, 0.5);
+        Desk.Press(first);
+        Desk.Until(() => Desk.Text(Holder + "ErrorMessage") == "Aborted" && first.interactable);
         Assert.Equal(new[] { true, false, false }, apps.AppItems.Select(item => item.ConnectionButton.interactable));
 
         FakeListServer.Reply = "{\"Name\":\"NotAList\"}";

@@ -22,6 +22,7 @@ public class AppHolderController : MonoBehaviour
     public GameEngine GameEngine { get; set; }
     private ConnectedAppTags tags;
     private TMP_Text connectionButtonText;
+    private bool interactableInList;
 
     public void Init(ConnectedAppTags tags, UnityAction onConnect, bool interactable, LicenseType licenseType)
     {
@@ -36,13 +37,18 @@ public class AppHolderController : MonoBehaviour
             Instance = this;
             onConnect?.Invoke();
         });
+        interactableInList = interactable;
         SetConnectionButtonInteractability(interactable);
         UpdateStatusText();
     }
 
+    /// <summary>
+    /// While the list is locked the selected item stays pressable, so a second press aborts its
+    /// connection; an item the list created disabled stays disabled when the list is unlocked.
+    /// </summary>
     public void SetConnectionButtonInteractability(bool interactable)
     {
-        ConnectionButton.interactable = interactable;
+        ConnectionButton.interactable = interactableInList && (interactable || Instance == this);
     }
 
     public void SetTextForConnectionButton(string text)

@@ -1,3 +1,4 @@
+using System.Collections;
 using AltTesterDesktop;
 using TMPro;
 using UnityEngine;
@@ -21,9 +22,18 @@ public static class Scenes
             var quitScreen = Make("QuitApplication", null, false).AddComponent<QuitApplicationController>();
             quitScreen.QuitText = Text("QuitText", quitScreen.transform);
             quitScreen.gameObject.SetActive(true);
-            Debug.Log(QuitApplicationController.QUIT_APPLICATION_TEXT);
-            Application.Quit(1);
+            quitScreen.StartCoroutine(PrintAndQuit(quitScreen));
         }
+    }
+
+    /// <summary>
+    /// The screen's own Start fills QuitText on the next frame; then the host prints what it shows.
+    /// </summary>
+    private static IEnumerator PrintAndQuit(QuitApplicationController quitScreen)
+    {
+        yield return null;
+        Debug.Log(quitScreen.QuitText.text);
+        Application.Quit(1);
     }
 
     public static ConnectionController BuildMainScene()

@@ -18,7 +18,7 @@ public class DesktopTests
     private const string StatusValue = Holder + "Status/StatusValue";
 
     [Fact]
-    public void WindowStartShowsTheConnectionScreenAndBatchmodeVersionExitsWithOne()
+    public void WindowStartShowsTheConnectionScreenOrWithTheBackEndDownTheQuitScreenAndBatchmodeVersionExitsWithOne()
     {
         var backEnd = Desk.BackEnd(out string data);
         System.IO.File.WriteAllText(System.IO.Path.Combine(data, "min-desktop-version.txt"), "0.0.0");
@@ -35,6 +35,12 @@ public class DesktopTests
         backEnd.Stop();
         Assert.Equal(1, exitCode);
         Assert.Contains("Desktop version: 2.3.0", output);
+
+        Desk.Reset(Desk.DeadBackEnd);
+        new GameObject("BatchModeController").AddComponent<BatchModeController>();
+        Desk.Until(() => Engine.HasQuit);
+        Assert.Equal(AltTesterDesktop.QuitApplicationController.NO_INTERNET_CONNECTION, Object.FindObjectOfType<AltTesterDesktop.QuitApplicationController>().QuitText.text);
+        Assert.Equal(1, Engine.ExitCode);
     }
 
     [Fact]

@@ -196,10 +196,12 @@ public class DesktopTests
         Assert.Equal(new[] { true, false, false }, apps.AppItems.Select(item => item.ConnectionButton.interactable));
         // After an aborted Inspect App the list is unlocked, but the older versions stay disabled.
         Button first = apps.AppItems[0].ConnectionButton;
+        var firstText = first.GetComponentInChildren<TMP_Text>();
         Desk.Press(first);
+        Desk.Until(() => firstText.text == "Connecting");
         Engine.RunUntil(() => false, 0.5);
         Desk.Press(first);
-        Desk.Until(() => Desk.Text(Holder + "ErrorMessage") == "Aborted" && first.interactable);
+        Desk.Until(() => firstText.text == "Connect");
         Assert.Equal(new[] { true, false, false }, apps.AppItems.Select(item => item.ConnectionButton.interactable));
 
         FakeListServer.Reply = "{\"Name\":\"NotAList\"}";

@@ -18,6 +18,18 @@ public class RulesTests
         Assert.Equal(matches, app.IsMatchingTags(new Tags(name, platform, version, device, appId)));
     }
 
+    [Fact]
+    public void EqualTagsAreOneKeyAndConcurrentIdsAreUnique()
+    {
+        var keys = new System.Collections.Generic.HashSet<Tags> { new Tags("MyGame", "Android", "12", "dev1", "id1") };
+        Assert.False(keys.Add(new Tags("MyGame", "Android", "12", "dev1", "id1") { GameEngine = "UNITY", OlderVersion = true }));
+        Assert.True(keys.Add(new Tags("MyGame", "Android", "12", "dev1", "id2")));
+
+        var ids = new System.Collections.Concurrent.ConcurrentBag<string>();
+        System.Threading.Tasks.Parallel.For(0, 400000, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 4 }, _ => ids.Add(UniqueNumberGenerator.GenerateUniqueId()));
+        Assert.Equal(ids.Count, new System.Collections.Generic.HashSet<string>(ids).Count);
+    }
+
     [Theory]
     [InlineData("1.10", "1.9", true)]
     [InlineData("\"2.2.0\"", "2.1.1", true)]

@@ -458,14 +458,15 @@ namespace Nornenor.ZalviBex.Server
                 throw new InvalidOperationException("Same driver instance already registered.");
             }
 
-            driverHandlers.Add(driverWebSocketHandler);
+            // The list is read by app message threads, so it is changed and copied under its lock.
+            lock (driverHandlers) driverHandlers.Add(driverWebSocketHandler);
 
             _webSockerHandlerLocal.NotifyAppThatDriverConnected(driverWebSocketHandler);
 
             string driverType = driverWebSocketHandler.DriverDetails.DriverType.Split('_')[0].ToLowerInvariant();
             if (driverType.Equals("mcp"))
             {
-                _connectedMCPDriversIDs.Add(driverWebSocketHandler.DriverDetails.DriverId);
+                lock (_connectedMCPDriversIDs) _connectedMCPDriversIDs.Add(driverWebSocketHandler.DriverDetails.DriverId);
                 Logger($"MCP Driver connected. Current MCP drivers connected: {_connectedMCPDriversIDs.Count}");
             }
 
@@ -582,12 +583,12 @@ namespace Nornenor.ZalviBex.Server
             _webSockerHandlerLocal.RemoveDriverConected(driverWebSocketHandler.DriverDetails.DriverId);
             if (driverWebSocketHandler.IsMcpDriver())
             {
-                _connectedMCPDriversIDs.Remove(driverWebSocketHandler.DriverDetails.DriverId);
+                lock (_connectedMCPDriversIDs) _connectedMCPDriversIDs.Remove(driverWebSocketHandler.DriverDetails.DriverId);
                 Logger($"MCP Driver disconnected. Current MCP drivers connected: {_connectedMCPDriversIDs.Count}");
             }
 
-            return _webSockerHandlerLocal.GetDriverHandlers(driverWebSocketHandler.DriverDetails.AppIdToWhichIsConnected)
-                .Remove(driverWebSocketHandler);
+            List<DriverWebSocketHandler> driverHandlers = _webSockerHandlerLocal.GetDriverHandlers(driverWebSocketHandler.DriverDetails.AppIdToWhichIsConnected);
+            lock (driverHandlers) return driverHandlers.Remove(driverWebSocketHandler);
         }
 
         public bool OnDisconnect(LiveUpdateAppWebSocketHandler appWebSocketHandler)
@@ -647,7 +648,10 @@ namespace Nornenor.ZalviBex.Server
                 HandleNotification(data, appWebSocketHandler);
             }
 
-            foreach (DriverWebSocketHandler driverHandler in _webSockerHandlerLocal.GetDriverHandlers(appWebSocketHandler.AppDetails.Tags.AppId))
+            List<DriverWebSocketHandler> driverHandlers = _webSockerHandlerLocal.GetDriverHandlers(appWebSocketHandler.AppDetails.Tags.AppId);
+            List<DriverWebSocketHandler> driverHandlersCopy;
+            lock (driverHandlers) driverHandlersCopy = driverHandlers.ToList();
+            foreach (DriverWebSocketHandler driverHandler in driverHandlersCopy)
             {
                 
                 if (isNotification || driverHandler.ID == driverId)

@@ -43,7 +43,7 @@ namespace Nornenor.ZalviBex.Server
             {
                 // Incremented before any check, so refused attempts are included until their close
                 // is handled.
-                _currentlyConnectedApps++;
+                System.Threading.Interlocked.Increment(ref _currentlyConnectedApps);
                 OnOpenAppLogic();
             }
         }
@@ -97,7 +97,7 @@ namespace Nornenor.ZalviBex.Server
         protected override void OnClose(CloseEventArgs e)
         {
             ClosedWasCalled = true;
-            _currentlyConnectedApps--;
+            System.Threading.Interlocked.Decrement(ref _currentlyConnectedApps);
             AltServer.Logger("App " + this._appDetails.ToStringSeparateWithApostrophe() + " disconnected.");
             AltServer.Logger(string.Format("{0}/{1} app connections active", _currentlyConnectedApps, this.Server.MaxNoOfConnections));
 

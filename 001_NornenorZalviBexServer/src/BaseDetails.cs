@@ -17,6 +17,11 @@ namespace Nornenor.ZalviBex.Server
             return appDetails != null && this.Tags.Equals(appDetails.Tags);
         }
 
+        public override int GetHashCode()
+        {
+            return this.Tags.GetHashCode();
+        }
+
         public virtual string ToStringSeparateWithApostrophe()
         {
             return this.Tags.ToStringSeparateWithApostrophe();

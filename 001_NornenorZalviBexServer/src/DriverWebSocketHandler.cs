@@ -22,6 +22,7 @@ namespace Nornenor.ZalviBex.Server
         /// drivers are refused.
         /// </summary>
         private static bool isOpenUsed = false;
+        private static readonly object openLock = new object();
         public DriverDetails DriverDetails { get { return _driverDetails; } }
         private DriverDetails _driverDetails;
         public bool ClosedWasCalled;
@@ -52,13 +53,17 @@ namespace Nornenor.ZalviBex.Server
 
                 AltServer.Logger("Driver #" + this._driverDetails.DriverId + " trying to connect to app: " + _driverDetails.ToStringSeparateWithApostrophe() + ".");
 
-                if (isOpenUsed)
+                // The flag is checked and set under one lock, so two opens can't both take it.
+                lock (openLock)
                 {
-                    Close(CloseStatusCodes.MultipleDriverTryingToConnect, "Another driver is trying to connect.");
-                    return;
-                }
+                    if (isOpenUsed)
+                    {
+                        Close(CloseStatusCodes.MultipleDriverTryingToConnect, "Another driver is trying to connect.");
+                        return;
+                    }
 
-                isOpenUsed = true;
+                    isOpenUsed = true;
+                }
 
                 // Null means no app matched the tags. This runs before the limit checks, so a
                 // driver with no app is refused as NoAppConnected.

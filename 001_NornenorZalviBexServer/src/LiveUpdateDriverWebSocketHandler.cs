@@ -20,19 +20,28 @@ namespace Nornenor.ZalviBex.Server
         /// driver opens.
         /// </summary>
         private static bool isOpenUsed;
+        private static readonly object openLock = new object();
 
         protected override void OnOpen()
         {
             try
             {
-                // Polls every 10 ms until the earlier open clears the flag. Every exit path below
-                // must clear it, or later opens wait forever.
-                while (isOpenUsed)
+                // Polls every 10 ms until the earlier open clears the flag; the flag is checked and
+                // set under one lock, so two opens can't both take it. Every exit path below must
+                // clear it, or later opens wait forever.
+                while (true)
                 {
+                    lock (openLock)
+                    {
+                        if (!isOpenUsed)
+                        {
+                            isOpenUsed = true;
+                            break;
+                        }
+                    }
                     System.Threading.Thread.Sleep(10);
                 }
 
-                isOpenUsed = true;
                 AltServer.Logger("Driver #" + this.DriverDetails.DriverId + " trying to connect to app: " + this.DriverDetails.ToStringSeparateWithApostrophe() + " for live update.");
 
                 this.DriverDetails.AppIdToWhichIsConnected = this.Server.WebSockerHandlerLocal.GetMatchingAppLiveUpdate(this);

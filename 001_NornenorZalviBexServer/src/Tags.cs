@@ -51,6 +51,14 @@ namespace Nornenor.ZalviBex.Server
         }
 
         /// <summary>
+        /// Built from the fields that Equals compares, so equal tags are one key in a dictionary or set.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            return (Name + "\n" + Platform + "\n" + PlatformVersion + "\n" + DeviceInstanceId + "\n" + AppId).GetHashCode();
+        }
+
+        /// <summary>
         /// The argument's fields act as filters, and a field equal to "unknown" matches anything.
         /// Name, platform and version match as a case-insensitive substring, so "game" matches
         /// "MyGame". Device instance id and app id must be exactly equal.

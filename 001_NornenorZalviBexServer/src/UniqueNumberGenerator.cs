@@ -10,11 +10,12 @@ public static class UniqueNumberGenerator
 
     public static string GenerateUniqueId()
     {
-        long timestamp = GetTimestamp();
-        int result;
+        long result;
 
         lock (lockObject)
         {
+            // Read under the lock, so callers take the milliseconds in the order they enter it.
+            long timestamp = GetTimestamp();
             if (timestamp != lastTimestamp)
             {
                 lastTimestamp = timestamp;
@@ -33,8 +34,8 @@ public static class UniqueNumberGenerator
                     counter = 0;
                 }
             }
-            // The counter takes the low 16 bits and the timestamp sits above them.
-            result = (((int)((timestamp << 16) | counter)));
+            // The counter takes the low 16 bits and the whole timestamp sits above them.
+            result = (timestamp << 16) | counter;
         }
         return result.ToString("X");
     }

@@ -126,6 +126,14 @@ public class BackEndJobTests
         Desk.Until(() => buttonText.text == "Update");
         Assert.True(popup.DontShowAgainToggle.isOn);
         Assert.False(Desk.Shown("AIExtensionPopup"));
+
+        // An install that throws, here into a files folder that is a file, gives the button back.
+        AltTesterDesktopController.Instance.SettingsData.AltTesterFilesPath = Path.Combine(data, "news.txt");
+        Desk.Until(() => buttonText.text == "Download");
+        popup.DownloadButtonPressed();
+        Desk.Until(() => Desk.Logged("MCP Server download failed"));
+        Assert.Equal("Download", buttonText.text);
+        Assert.True(popup.DownloadButton.interactable);
         backEnd.Stop();
     }
 

@@ -69,11 +69,16 @@ public class DesktopTests
 
         portField.text = "70000";
         portField.onEndEdit.Invoke(portField.text);
-        Desk.Until(() => Desk.Text(Holder + "ErrorMessage").Contains("Port must be a number between 1 and 65535"));
-        Assert.Equal("not running", status.text);
+        Desk.Until(() => Desk.Text(Holder + "ErrorMessage").Contains("Port must be a number between 1 and 65535") && status.text == "not running");
 
         portField.text = newPort.ToString();
         Desk.Find<Button>(Holder + "Status/ServerOff").onClick.Invoke();
+        Desk.Until(() => status.text == "running");
+        // A set certificate that fails the check keeps the server off with its reason.
+        var settings = AltTesterDesktopController.Instance.SettingsData;
+        settings.ServerCertificatePath = "/no/such/certificate.pfx";
+        Desk.Until(() => Desk.Text(Holder + "ErrorMessage").Contains("Certificate file not found") && status.text == "not running");
+        settings.ServerCertificatePath = "";
         Desk.Until(() => status.text == "running");
         Desk.Find<Button>(Holder + "Status/ServerOn").onClick.Invoke();
         Desk.Until(() => status.text == "not running");

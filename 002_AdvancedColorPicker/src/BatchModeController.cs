@@ -517,10 +517,16 @@ public class BatchModeController : MonoBehaviour
         int noOfAppConnections = capabilities.NoOfAppConnection;
         int noOfDriverConnections = capabilities.NoOfDriverConnection;
         
-        // Secure mode is chosen only when the certificate checks out; otherwise the server runs
-        // unsecured and certificateValidationError is not shown.
+        // Secure mode is chosen only when the certificate checks out. Without -certificatePath the
+        // server runs unsecured; a given certificate that fails the check ends the run with its reason.
         var secureMode = CertificateValidator.IsCertificateValid(certificatePath, certificatePassword,
             out var certificateValidationError);
+        if (!secureMode && !certificatePath.IsNullOrEmpty())
+        {
+            LogsUtils.Log(type: LogType.Error, message: "AltTester(R) Server couldn't be started. " + certificateValidationError);
+            Application.Quit(1);
+            return;
+        }
         
         // Server construction and Start run off the main thread; Server is assigned from this
         // thread and read from recheckSubscription on the main one.

@@ -220,9 +220,9 @@ public class ConfigureAIExtensionController : MonoBehaviour
             yield return null;
         }
 
-        // Reading Result on a faulted task throws AggregateException, so a download that throws
-        // ends the coroutine here and skips the label restore and the log below.
-        if (!downloadTask.Result)
+        // A download that throws leaves a faulted task, whose Result is not read: it fails like a
+        // false one, and the label is restored and the error logged below.
+        if (downloadTask.IsFaulted || !downloadTask.Result)
         {
             DownloadButton.interactable = true;
         }

@@ -130,7 +130,7 @@ public class ConnectedAppsController : MonoBehaviour
         {
             // Remembers the app last selected so it is placed first when the list is rebuilt.
             string? latestConnectionAppId = AppHolderController.Instance?.AppId;
-            List<ConnectedAppTags>? appTagsList = serializer.Deserialize<List<ConnectedAppTags>>(reader);
+            List<ConnectedAppTags>? appTagsList = serializer.Deserialize<List<ConnectedAppTags>>(reader) ?? throw new JsonSerializationException("No app list was received.");
             DestroyAppData();
             int countOlderVersions = appTagsList.ToList().Count(appTag => appTag.OlderVersion);
             if (appTagsList.Exists(appTag => appTag.AppId == latestConnectionAppId))
@@ -153,7 +153,7 @@ public class ConnectedAppsController : MonoBehaviour
                 Loading.text = NO_APPS_FOUND;
             }
         }
-        catch (JsonSerializationException)
+        catch (JsonException)
         {
             // The error text is queued for a later frame even though this normally already runs on
             // the main thread.

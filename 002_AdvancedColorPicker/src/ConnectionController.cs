@@ -71,6 +71,9 @@ public class ConnectionController : MonoBehaviour
     private AltResponseQueue altResponseQueue = new AltResponseQueue();
     private Thread altDriverConnectingThread;
     private Thread altServerThread;
+    private static readonly object altServerStartLock = new object();
+    private AltServer.EngineVersionConnected engineVersionConnectedHandler;
+    private AltServer.TypeOfSDKConnected typeOfSDKConnectedHandler;
     private bool connectionStatusChanged;
     private bool altServerStatusChanged;
     private bool secureModeStatusChanged;
@@ -206,12 +209,12 @@ public class ConnectionController : MonoBehaviour
         await SubscriptionController.GetSupportedSdkVersions();
     }
 
-    /// <summary>
-    /// The ServerCertificateChanged subscription made in Awake is not removed here.
-    /// </summary>
     protected void OnDestroy()
     {
         UiEvents.Instance.ConnectionLost -= onDisconnect;
+        UiEvents.Instance.ServerCertificateChanged -= restartAltServer;
+        AltServer.EngineVersionConnectedHandler -= engineVersionConnectedHandler;
+        AltServer.TypeOfSDKConnectedHandler -= typeOfSDKConnectedHandler;
         UiEvents.Instance.SubscriptionStatusChanged -= setLicenseStatus;
         UiEvents.Instance.TermsAndConditionsAccepted -= termsAndConditionChangedStatus;
         UiEvents.Instance.LicenseAdded -= licenseAddedEvent;
@@ -494,6 +497,9 @@ public class ConnectionController : MonoBehaviour
         altResponseQueue.Cycle();
         if (connectionStatusChanged)
         {
+            // Cleared before the status is read, so a status set by the connecting thread after
+            // this read is still picked up on the next frame.
+            connectionStatusChanged = false;
             onChangeStatus(connectionStatus);
         }
         if (altServerStatusChanged)
@@ -624,8 +630,7 @@ public class ConnectionController : MonoBehaviour
 
     /// <summary>
     /// Parses the port field, not the argument. Values outside 1 to 65535 or non-numbers leave
-    /// currentAltServerPort unchanged and store the error text in errorMessage, which a Failed
-    /// status displays.
+    /// currentAltServerPort unchanged and show the error text, which a valid port clears.
     /// </summary>
     private void validatePort(string port)
     {
@@ -636,6 +641,7 @@ public class ConnectionController : MonoBehaviour
             {
                 throw new FormatException(PORT_VALIDATION_ERROR);
             }
+            showMessage("");
             if (currentAltServerPort.Equals(port))
             {
                 return;
@@ -645,6 +651,7 @@ public class ConnectionController : MonoBehaviour
         catch (Exception ex)
         {
             errorMessage = ex.Message;
+            showMessage(errorMessage);
         }
     }
 
@@ -699,13 +706,8 @@ public class ConnectionController : MonoBehaviour
         altServerThread.Abort();
     }
 
-    /// <summary>
-    /// The flag is cleared first, so a status set by the connecting thread during this call is
-    /// still picked up on the next frame.
-    /// </summary>
     private void onChangeStatus(Status status)
     {
-        connectionStatusChanged = false;
         switch (status)
         {
             case Status.NotActive:
@@ -955,13 +957,19 @@ public class ConnectionController : MonoBehaviour
                 }
                 string certificatePath = AltTesterDesktopController.Instance.SettingsData.ServerCertificatePath;
                 string certificatePassword = AltTesterDesktopController.Instance.SettingsData.ServerCertificatePassword;
-                // A valid certificate is the only thing that turns secure mode on. An invalid one
-                // silently falls back to an unencrypted server.
+                // A valid certificate is the only thing that turns secure mode on. Without a
+                // certificate path the server runs unencrypted; a set one that fails the check
+                // stops the start with its reason.
                 bool secureMode = CertificateValidator.IsCertificateValid(certificatePath, certificatePassword, out string invalidCertificateErrorMessage);
-                // If a server is already running, the worker does nothing, so calling this twice
-                // does not create a second server.
+                // If a server is already running, the worker does nothing, and a second start
+                // waits here for the first, so calling this twice does not create a second server.
+                lock (altServerStartLock)
                 if (!AltServerIsOn)
                 {
+                    if (!secureMode && !string.IsNullOrEmpty(certificatePath))
+                    {
+                        throw new FormatException(invalidCertificateErrorMessage);
+                    }
                     LicenseCapabilities licenseCapabilities = SubscriptionController.GetCapabilities();
                     if (secureMode)
                     {
@@ -1016,7 +1024,7 @@ public class ConnectionController : MonoBehaviour
 
                     Server.OnPlatformConnected += delegate (string appId, string platform, string gameEngine)
                     {
-                        GameEngine gameEngineEnum = gameEngine.Equals("UNREAL", StringComparison.CurrentCultureIgnoreCase) ? GameEngine.UNREAL : gameEngine.Equals("UNITY", StringComparison.CurrentCultureIgnoreCase) ? GameEngine.UNITY : GameEngine.UNKNOWN;
+                        GameEngine gameEngineEnum = gameEngine.Equals("UNREAL", StringComparison.OrdinalIgnoreCase) ? GameEngine.UNREAL : gameEngine.Equals("UNITY", StringComparison.OrdinalIgnoreCase) ? GameEngine.UNITY : GameEngine.UNKNOWN;
                         connectedAppsController.UpdateAppGameEngine(appId, gameEngineEnum);
                         tracker.AddTracker(TrackerCategory.CONNECTION, new Details("platform=" + platform, "gameEngine=" + gameEngine));
                         // The secure or not-secure status is tracked once per server start. The
@@ -1030,15 +1038,17 @@ public class ConnectionController : MonoBehaviour
                         }
                     };
 
-                    // These handlers attach to static events, so each server start adds another
-                    // subscription.
-                    AltServer.EngineVersionConnectedHandler += delegate (string engineVersion)
+                    // These handlers attach to static events, so each server start first removes
+                    // the ones the last start added.
+                    AltServer.EngineVersionConnectedHandler -= engineVersionConnectedHandler;
+                    AltServer.TypeOfSDKConnectedHandler -= typeOfSDKConnectedHandler;
+                    AltServer.EngineVersionConnectedHandler += engineVersionConnectedHandler = delegate (string engineVersion)
                     {
                         engineVersion = engineVersion.Replace("\"", "");
                         tracker.AddTracker(TrackerCategory.ENGINE_VERSIONS, new Details("status=" + engineVersion));
                     };
 
-                    AltServer.TypeOfSDKConnectedHandler += delegate (string engineType)
+                    AltServer.TypeOfSDKConnectedHandler += typeOfSDKConnectedHandler = delegate (string engineType)
                     {
                         tracker.AddTracker(TrackerCategory.SDK_TYPES, new Details("status=" + engineType));
                     };
@@ -1067,7 +1077,7 @@ public class ConnectionController : MonoBehaviour
             {
                 commonExceptionSettings("AltTester® Server couldn't be started. " + ex.Message);
             }
-            catch (OverflowException)
+            catch (Exception e) when (e is OverflowException || e is System.FormatException)
             {
                 commonExceptionSettings(PORT_VALIDATION_ERROR);
             }
@@ -1127,7 +1137,7 @@ public class ConnectionController : MonoBehaviour
     private void saveLastRemoteConnectionData()
     {
         PlayerPrefs.SetString("remoteHost", hostInputField.text);
-        PlayerPrefs.SetString("remotePort", portInputField.text);
+        PlayerPrefs.SetString("remotePort", currentAltServerPort.ToString());
         PlayerPrefs.SetInt("remoteSecureMode", IsDesktopDriverSecure ? 1 : 0);
     }
 

@@ -11,8 +11,6 @@ namespace Nornenor.ZalviBex.Server
         /// </summary>
         public static bool IsVersionOlder(this string version1, string version2)
         {
-            bool isOlderVersion = false;
-
             version1 = version1.Replace("\"", "");
             version2 = version2.Replace("\"", "");
 
@@ -34,7 +32,7 @@ namespace Nornenor.ZalviBex.Server
                 }
             }
 
-            return isOlderVersion;
+            return false;
         }
 
         /// <summary>

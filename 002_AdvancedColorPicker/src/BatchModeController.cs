@@ -598,13 +598,13 @@ public class BatchModeController : MonoBehaviour
                 this.Server.CommandTrackingHandler += (commands) =>
                 {
                     // All command counts are queued first and flushed with one send.
-                    foreach (var KeyValue in commands)
+                    foreach (var keyValue in commands)
                     {
                         this.tracker.AddTracker(TrackerCategory.COMMANDS,
                             new Details(new[]
                             {
-                                "command=" + KeyValue.Key,
-                                $"usage={KeyValue.Value}"
+                                "command=" + keyValue.Key,
+                                $"usage={keyValue.Value}"
                             }));
                     }
 
@@ -656,8 +656,8 @@ public class BatchModeController : MonoBehaviour
 
                 // More than one match by either name means a second instance; otherwise a process
                 // running under another name is also treated as a conflict.
-                return (totalEditorProcesses > 1) ? true : !targetProcessName.Equals(editorProcessName) &&
-                                                                 !targetProcessName.Equals(editorProcessName2);
+                return totalEditorProcesses > 1 || !targetProcessName.Equals(editorProcessName) &&
+                                                   !targetProcessName.Equals(editorProcessName2);
             case RuntimePlatform.OSXPlayer:
                 string playerProcessName = "AltTester(R) Desktop";
                 string playerProcessName2 = "AltTester Desktop";
@@ -669,9 +669,9 @@ public class BatchModeController : MonoBehaviour
 
                 int totalPlayerProcesses = playerProcesses.Length + playerProcesses2.Length + playerProcesses3.Length;
 
-                return (totalPlayerProcesses > 1) ? true : !targetProcessName.Equals(playerProcessName) &&
-                                                                 !targetProcessName.Equals(playerProcessName2) &&
-                                                                 !targetProcessName.Equals(playerProcessName3);
+                return totalPlayerProcesses > 1 || !targetProcessName.Equals(playerProcessName) &&
+                                                   !targetProcessName.Equals(playerProcessName2) &&
+                                                   !targetProcessName.Equals(playerProcessName3);
             case RuntimePlatform.LinuxPlayer:
                 string linuxProcessName = "AltTesterDesktop.x86_64";
                 string linuxProcessName2 = "AltTester(R) Desktop.x86_64";
@@ -681,9 +681,7 @@ public class BatchModeController : MonoBehaviour
                 // throws.
                 string[] parts = targetProcessName.Split(new[] { '/' }, StringSplitOptions.None);
                 string extractedPart = parts[parts.Length - 1];
-                int startIndex = 0;
-                int endIndex = linuxProcessName.Length - 0;
-                targetProcessName = extractedPart.Substring(startIndex, endIndex);
+                targetProcessName = extractedPart.Substring(0, linuxProcessName.Length);
 
                 int linuxAppRunning = 0;
                 foreach (Process process in allProcesses)
@@ -693,7 +691,7 @@ public class BatchModeController : MonoBehaviour
                     if (process.ProcessName.Contains(linuxProcessName) ||
                         process.ProcessName.Contains(linuxProcessName2))
                     {
-                        linuxAppRunning = linuxAppRunning + 1;
+                        linuxAppRunning++;
                         if (linuxAppRunning > 1)
                         {
                             return true;

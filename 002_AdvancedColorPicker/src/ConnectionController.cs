@@ -277,19 +277,16 @@ public class ConnectionController : MonoBehaviour
         var response = await NetworkController.Post(NetworkController.GET_LATEST_NEWS_URL, content, 1, 50000);
 
         var responseContent = await response.Content.ReadAsStringAsync();
-        string responseMessage;
         // Only a 210 status counts as news. Every other status, including 200, is logged as an
         // error.
         bool success = ((int)response.StatusCode) == 210;
         if (!success)
         {
-            responseMessage = responseContent;
-            Debug.LogError("Failed to get the latest news. Error message: " + responseMessage);
+            Debug.LogError("Failed to get the latest news. Error message: " + responseContent);
         }
         else
         {
-            responseMessage = responseContent;
-            HandleNewMessage(responseMessage);
+            HandleNewMessage(responseContent);
         }
     }
 
@@ -325,7 +322,7 @@ public class ConnectionController : MonoBehaviour
         }
         // Compares against the banner's current text. A banner still typing holds partial text, so
         // the same message can be queued again while it types.
-        if (string.Equals(BannerNewsText.text.ToString(), updatedText))
+        if (string.Equals(BannerNewsText.text, updatedText))
         {
             Debug.Log("No new news available.");
             return;
@@ -384,12 +381,12 @@ public class ConnectionController : MonoBehaviour
     /// characters per second; after 1.5 seconds, floor(40 * 0.375) = 15 are visible. The objects in
     /// gameObjectsToActivate stay inactive until the full text is shown.
     /// </summary>
-    private IEnumerator typeText(string fullText, TMP_Text tMP_Text, List<GameObject> gameObjectsToActivate, float totalTime = 4f)
+    private IEnumerator typeText(string fullText, TMP_Text textField, List<GameObject> gameObjectsToActivate, float totalTime = 4f)
     {
         setActiveStateForGameObjects(gameObjectsToActivate, false);
 
         // clear any preexisting text
-        tMP_Text.text = "";
+        textField.text = "";
 
         // strip markup for visible character count
         string strippedText = Regex.Replace(fullText, "<.*?>", string.Empty);
@@ -402,7 +399,7 @@ public class ConnectionController : MonoBehaviour
         if (totalVisibleChars <= 0)
         {
             // If there's no visible text at all, just show and exit
-            tMP_Text.text = fullText;
+            textField.text = fullText;
             setActiveStateForGameObjects(gameObjectsToActivate, true);
             yield break;
         }
@@ -460,7 +457,7 @@ public class ConnectionController : MonoBehaviour
             }
 
             // assign the new partial text for this frame
-            tMP_Text.text = builtText;
+            textField.text = builtText;
             // Once charsSoFar reaches totalVisibleChars the loop ends, and the exact fullText is
             // assigned after it.
             visibleCharsTyped = charsSoFar;
@@ -470,7 +467,7 @@ public class ConnectionController : MonoBehaviour
 
         // Assigns the original string at the end, so the final text matches fullText exactly even
         // if the per-character rebuild differed.
-        tMP_Text.text = fullText;
+        textField.text = fullText;
         setActiveStateForGameObjects(gameObjectsToActivate, true);
     }
 
@@ -658,7 +655,7 @@ public class ConnectionController : MonoBehaviour
     public void SwitchServerStatus()
     {
         Debug.Log("SwitchServerStatus");
-        if (AltServerIsOn == true)
+        if (AltServerIsOn)
         {
             stopAltServerThread();
         }
@@ -811,7 +808,7 @@ public class ConnectionController : MonoBehaviour
                 // ConnectionTimeoutException sets retry, so the loop repeats until Connect
                 // succeeds or another exception leaves it. Pressing the connection button again
                 // while Connecting aborts this thread.
-                while (!(connectionStatus == Status.Connected) || retry)
+                while (connectionStatus != Status.Connected || retry)
                 {
                     try
                     {
@@ -899,9 +896,9 @@ public class ConnectionController : MonoBehaviour
         {
             return errorMessage;
         }
-        int indexOfFirstParenthesis = errorMessage.IndexOf("'");
-        int indexOfLastParenthesis = errorMessage.LastIndexOf("'");
-        return string.Format("No '{0}' app connected.", errorMessage.Substring(indexOfFirstParenthesis, indexOfLastParenthesis - indexOfFirstParenthesis + 1).GetHashCode());
+        int indexOfFirstQuote = errorMessage.IndexOf("'");
+        int indexOfLastQuote = errorMessage.LastIndexOf("'");
+        return string.Format("No '{0}' app connected.", errorMessage.Substring(indexOfFirstQuote, indexOfLastQuote - indexOfFirstQuote + 1).GetHashCode());
     }
 
     private void termsAndConditionChangedStatus(bool tacAccepted)
@@ -1029,12 +1026,11 @@ public class ConnectionController : MonoBehaviour
                         tracker.AddTracker(TrackerCategory.CONNECTION, new Details("platform=" + platform, "gameEngine=" + gameEngine));
                         // The secure or not-secure status is tracked once per server start. The
                         // flag is reset right after Server.Start below.
-                        if (serverTrackingFlagInvoked == false)
+                        if (!serverTrackingFlagInvoked)
                         {
                             Debug.LogWarning("Server tracking flag invoked for the first time.");
                             serverTrackingFlagInvoked = true;
-                            string isSecure = secureMode ? "secure" : "not_secure";
-                            tracker.AddTracker(TrackerCategory.CONNECTION, new Details("status=" + isSecure));
+                            tracker.AddTracker(TrackerCategory.CONNECTION, new Details("status=" + (secureMode ? "secure" : "not_secure")));
                         }
                     };
 
@@ -1155,7 +1151,7 @@ public class ConnectionController : MonoBehaviour
         licenseCheckDone = true;
         this.licenseType = licenseType;
         handleConnectionButtons(licenseType);
-        if (AltServerIsOn == true)
+        if (AltServerIsOn)
         {
             restartAltServer();
         }

@@ -94,7 +94,7 @@ public class ConfigureAIExtensionController : MonoBehaviour
     {
         // The stored value 2 means "don't show again" and 1 means "not now"; verifyMCPServer only
         // checks for 2, so 1 behaves the same as no stored value.
-        if (DontShowAgainToggle.isOn == true)
+        if (DontShowAgainToggle.isOn)
         {
             Tracker.Instance.AddTracker(TrackerCategory.MCP, new Details("action=mcp_dont_show_again_toggled"));
             PlayerPrefs.SetInt(DONT_SHOW_AGAIN_PREF_KEY, 2);

@@ -132,7 +132,7 @@ public class ConnectedAppsController : MonoBehaviour
             string? latestConnectionAppId = AppHolderController.Instance?.AppId;
             List<ConnectedAppTags>? appTagsList = serializer.Deserialize<List<ConnectedAppTags>>(reader) ?? throw new JsonSerializationException("No app list was received.");
             DestroyAppData();
-            int countOlderVersions = appTagsList.ToList().Count(appTag => appTag.OlderVersion);
+            int countOlderVersions = appTagsList.Count(appTag => appTag.OlderVersion);
             if (appTagsList.Exists(appTag => appTag.AppId == latestConnectionAppId))
             {
                 ConnectedAppTags? appTag = appTagsList.FirstOrDefault(appTag => appTag.AppId == latestConnectionAppId);
@@ -279,7 +279,7 @@ public class ConnectedAppsController : MonoBehaviour
             // Close runs on its own thread so a slow socket shutdown does not block the caller. A
             // new driver takes its place at once, so the next request can't reuse the closing one.
             var closingDriver = getConnectedAppDriver;
-            new Thread(new ThreadStart(() => closingDriver.Close())).Start();
+            new Thread(() => closingDriver.Close()).Start();
             InitConnectedAppDriver();
         }
         altResponseQueue.ScheduleResponse(new SendResponse(() =>
